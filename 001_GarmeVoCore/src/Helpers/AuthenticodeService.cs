@@ -1,0 +1,25 @@
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+
+namespace GarmeVo.Core.Helpers;
+
+public enum SignatureTrustState
+{
+    Trusted,
+    Untrusted,
+    Unsigned,
+    TamperedOrRevoked,
+    Unknown
+}
+
+/// <summary>
+/// WinVerifyTrustCode holds the raw verification result beside the mapped State.
+/// </summary>
+public sealed record SignatureVerificationResult(
+    SignatureTrustState State,
+    string StatusLabel,
+    string? Publisher,
+    string? Subject,
+    string? Thumbprint,
+    int WinVerifyTrustCode,
+    string Details);
