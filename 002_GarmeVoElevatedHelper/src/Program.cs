@@ -180,7 +180,7 @@ public static class Program
                 if (fi.LastWriteTimeUtc > cutoff) continue;
                 // The size is read before deleting because it cannot be read afterwards.
                 long size = fi.Length;
-                var (success, error) = RecycleBinService.DeleteSafe(target, useRecycleBin: true, safetyGuarded: false);
+                var (success, error) = RecycleBinService.DeleteSafe(target, recursive: false, isFile: true, protectStartup: false);
                 if (success)
                 {
                     removed++;

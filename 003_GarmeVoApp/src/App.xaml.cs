@@ -31,7 +31,7 @@ namespace GarmeVo.App
         /// </summary>
         private int _closingAfterUiError;
 
-        public static ActionLogService SharedLog { get; } = new(baseDirectory: null);
+        public static ActionLogService SharedLog { get; } = new(customBaseDirectory: null);
 
         /// <summary>
         /// Shared local crash-report service for the app currently running. The

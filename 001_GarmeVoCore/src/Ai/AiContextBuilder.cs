@@ -92,7 +92,7 @@ only open a screen; the user decides there. Omit the block if no screen is usefu
                 sb.AppendLine(ci, $"- System Restore points: {h.RestorePointCount}{(h.LatestRestorePointDate is DateTime rt ? $" (latest {rt:yyyy-MM-dd})" : "")}");
 
                 // Findings: the issues the scan raised (plain DTO fields only - no IDs/paths).
-                List<FindingItem> issues = h.Findings.Where(f => f.Severity != SeverityTier.Ok).Take(12).ToList();
+                List<FindingItem> issues = h.Findings.Where(f => f.Severity != SeverityTier.Healthy).Take(12).ToList();
                 // Findings live inside the health block, so without a health snapshot no findings
                 // are written even if they exist. Only non-Ok findings are kept, at most 12.
                 if (issues.Count > 0)

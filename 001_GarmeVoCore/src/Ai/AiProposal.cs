@@ -299,7 +299,7 @@ public sealed class OllamaProvider : IAiProvider {
     public async Task<AiProviderStatus> CheckAsync(AiProviderConfig config, CancellationToken ct) {
         string baseUrl;
         try {
-            baseUrl = AiHttp.ValidateBaseUrl(config.BaseUrl ?? DefaultBaseUrl, allowHttp: true);
+            baseUrl = AiHttp.ValidateBaseUrl(config.BaseUrl ?? DefaultBaseUrl, loopbackOnly: true);
         }
         catch (AiProviderException ex) {
             return AiHttp.StatusFromException(Id, ex);
@@ -421,7 +421,7 @@ public sealed class OllamaProvider : IAiProvider {
 
         string baseUrl;
         try {
-            baseUrl = AiHttp.ValidateBaseUrl(config.BaseUrl ?? DefaultBaseUrl, allowHttp: true);
+            baseUrl = AiHttp.ValidateBaseUrl(config.BaseUrl ?? DefaultBaseUrl, loopbackOnly: true);
         }
         catch (AiProviderException ex) {
             return AiHttp.StatusFromException(Id, ex);
@@ -469,7 +469,7 @@ public sealed class OllamaProvider : IAiProvider {
     public async Task<AiReply> ChatAsync(AiRequest request, CancellationToken ct) {
         // Unlike CheckAsync, problems here throw AiProviderException instead of returning a
         // status.
-        var baseUrl = AiHttp.ValidateBaseUrl(request.Config.BaseUrl ?? DefaultBaseUrl, allowHttp: true);
+        var baseUrl = AiHttp.ValidateBaseUrl(request.Config.BaseUrl ?? DefaultBaseUrl, loopbackOnly: true);
         var model = request.Config.Model;
         if (string.IsNullOrWhiteSpace(model))
             throw new AiProviderException("needs_model", "Choose a local model in Providers first.");

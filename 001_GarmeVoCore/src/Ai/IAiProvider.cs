@@ -57,6 +57,11 @@ public sealed record AiProviderStatus
     /// <summary>Model ids the service reports, when available.</summary>
     public List<string> Models { get; init; } = new();
     public string? HelpUrl { get; init; }
+    /// <summary>The service answered, whether or not it is ready.</summary>
+    public bool Reachable { get; init; }
+    public bool NeedsModel { get; init; }
+    public bool HasKey { get; init; }
+    public bool KeyValid { get; init; }
 }
 
 /// <summary>A provider call failure with a stable, user-safe code.</summary>

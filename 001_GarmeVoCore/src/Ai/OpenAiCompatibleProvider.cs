@@ -42,7 +42,7 @@ public sealed class OpenAiCompatibleProvider : IAiProvider
         try
         {
             // Here an invalid address becomes a status instead of an exception.
-            baseUrl = AiHttp.ValidateBaseUrl(config.BaseUrl ?? DefaultBaseUrl, requireLoopback: false);
+            baseUrl = AiHttp.ValidateBaseUrl(config.BaseUrl ?? DefaultBaseUrl, loopbackOnly: false);
         }
         catch (AiProviderException ex)
         {
@@ -93,7 +93,7 @@ public sealed class OpenAiCompatibleProvider : IAiProvider
 
     public async Task<AiReply> ChatAsync(AiRequest request, CancellationToken ct)
     {
-        var baseUrl = AiHttp.ValidateBaseUrl(request.Config.BaseUrl ?? DefaultBaseUrl, requireLoopback: false);
+        var baseUrl = AiHttp.ValidateBaseUrl(request.Config.BaseUrl ?? DefaultBaseUrl, loopbackOnly: false);
         var model = request.Config.Model;
         if (string.IsNullOrWhiteSpace(model))
         {

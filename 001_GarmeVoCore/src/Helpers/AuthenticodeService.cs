@@ -3,15 +3,6 @@ using System.Security.Cryptography.X509Certificates;
 
 namespace GarmeVo.Core.Helpers;
 
-public enum SignatureTrustState
-{
-    Trusted,
-    Untrusted,
-    Unsigned,
-    TamperedOrRevoked,
-    Unknown
-}
-
 /// <summary>
 /// WinVerifyTrustCode holds the raw verification result beside the mapped State.
 /// </summary>

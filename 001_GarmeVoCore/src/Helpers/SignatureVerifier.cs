@@ -170,7 +170,7 @@ public static class SignatureVerifier
         var (finalSubjectCn, finalPublisher, finalThumbprint) = ExtractSignerCertificateInfo(filePath);
 
         return new SignatureVerificationResult(
-            SignatureTrustState.Invalid,
+            SignatureTrustState.InvalidOrTampered,
             "Invalid / Untrusted",
             string.IsNullOrWhiteSpace(finalSubjectCn) ? companyName ?? "Invalid / Tampered Signature" : $"{finalSubjectCn} (Invalid)",
             finalPublisher,

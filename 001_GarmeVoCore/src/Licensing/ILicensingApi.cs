@@ -32,4 +32,23 @@ public interface ILicensingApi
     /// </summary>
     Task<ApiCallResult<SimpleApiResponse>> DeactivateDeviceAsync(
         string licenceKey, string shortDeviceId, CancellationToken ct = default);
+
+    /// <summary>
+    /// Asks the service to confirm this PC's trial; answers a trial entitlement, or Rejected
+    /// <c>trial_used</c> when this PC has had one.
+    /// </summary>
+    Task<ApiCallResult<EntitlementResponse>> StartTrialAsync(
+        string deviceId, string appVersion, string osBuild, double elapsedSeconds, CancellationToken ct = default);
+}
+
+public enum ApiOutcomeKind
+{
+    /// <summary>
+    /// Rejected and Offline are separate so a caller can tell a refusal from having no answer.
+    /// </summary>
+    Success,
+    /// <summary>The server answered and refused (expired, invalid, suspended, device limit…).</summary>
+    Rejected,
+    /// <summary>No answer: no network, gateway failed, timed out, or the response did not parse.</summary>
+    Offline
 }

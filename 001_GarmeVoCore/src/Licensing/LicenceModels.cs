@@ -16,6 +16,14 @@ public sealed class LicenceStatusInfo
     /// </summary>
     public bool IsPremium { get; init; }
 
+    /// <summary>True while a paid plan is active or the trial runs; the tools need it.</summary>
+    public bool HasAccess { get; init; }
+
+    /// <summary>"none", "provisional" (local count, not yet confirmed), "active" (confirmed) or "ended".</summary>
+    public string TrialState { get; init; } = "none";
+    public DateTime? TrialEndsUtc { get; init; }
+    public int TrialDaysLeft { get; init; }
+
     /// <summary>Alias for <see cref="IsPremium"/> kept for call sites that predate the Premium rename.</summary>
     public bool IsPro => IsPremium;
     public string Edition { get; init; } = "Free";

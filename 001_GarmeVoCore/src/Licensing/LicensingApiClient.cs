@@ -162,6 +162,14 @@ public sealed class LicensingApiClient : ILicensingApi, IDisposable
         string licenceKey, string shortDeviceId, CancellationToken ct = default)
         => PostAsync<SimpleApiResponse>("/v1/devices/deactivate", new { licenceKey, deviceId = shortDeviceId }, ct);
 
+    /// <inheritdoc />
+    public Task<ApiCallResult<EntitlementResponse>> StartTrialAsync(
+        string deviceId, string appVersion, string osBuild, double elapsedSeconds, CancellationToken ct = default)
+        => PostAsync<EntitlementResponse>("/v1/trial", new
+        {
+            deviceId, appVersion, osBuild, elapsedSeconds
+        }, ct);
+
     /// <summary>
     /// Connection failures, timeouts, caller cancellation, unreadable or oversized bodies and
     /// 5xx/408/429 all come back as Offline. Only the remaining non-2xx statuses become Rejected.

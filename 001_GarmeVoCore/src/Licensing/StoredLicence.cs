@@ -147,6 +147,31 @@ internal static class LicenceVault
         return null;
     }
 
+    /// <summary>Encrypts the trial state and writes it the same way as <see cref="Save"/>.</summary>
+    public static void SaveTrial(string path, StoredTrial trial)
+    {
+        var protectedBytes = Protect(JsonSerializer.SerializeToUtf8Bytes(trial, EntitlementService.JsonOpts));
+        var temp = path + ".tmp";
+        File.WriteAllBytes(temp, protectedBytes);
+        File.Move(temp, path, overwrite: true);
+    }
+
+    /// <summary>
+    /// Reads the trial state; null only when no file exists. An unreadable file throws, so it never
+    /// passes for a missing one (which would start a new trial).
+    /// </summary>
+    public static StoredTrial? LoadTrial(string path)
+    {
+        if (!File.Exists(path))
+        {
+            return null;
+        }
+
+        var json = Unprotect(File.ReadAllBytes(path));
+        return JsonSerializer.Deserialize<StoredTrial>(json, EntitlementService.JsonOpts)
+            ?? throw new InvalidDataException("The trial store is empty.");
+    }
+
     /// <summary>Deletes the store file (and its temp sibling) if present.</summary>
     public static void Delete(string path)
     {

@@ -135,13 +135,13 @@ public static class ElevatedHelperClient
         // the helper is launched without it.
         if (!string.IsNullOrWhiteSpace(mainHost) && File.Exists(mainHost))
         {
-            var mainSig = GarmeVo.Core.Helpers.SignatureVerifier.VerifyAuthenticode(mainHost, allowRevocationOfflineFallback: false);
-            if (mainSig.State == GarmeVo.Core.Helpers.EmbeddedSignatureState.Valid)
+            var mainSig = GarmeVo.Core.Helpers.SignatureVerifier.VerifyAuthenticode(mainHost, allowOnlineRevocation: false);
+            if (mainSig.State == GarmeVo.Core.Helpers.SignatureTrustState.Trusted)
             {
-                var helperSig = GarmeVo.Core.Helpers.SignatureVerifier.VerifyAuthenticode(helperPath, allowRevocationOfflineFallback: false);
+                var helperSig = GarmeVo.Core.Helpers.SignatureVerifier.VerifyAuthenticode(helperPath, allowOnlineRevocation: false);
                 // Both files must be validly signed by the same certificate. Thumbprints are
                 // compared case-insensitively because hex casing can differ.
-                if (helperSig.State != GarmeVo.Core.Helpers.EmbeddedSignatureState.Valid ||
+                if (helperSig.State != GarmeVo.Core.Helpers.SignatureTrustState.Trusted ||
                     !string.Equals(mainSig.Thumbprint, helperSig.Thumbprint, StringComparison.OrdinalIgnoreCase))
                 {
                     return new ElevatedHelperResponse

@@ -368,7 +368,7 @@ public sealed class AppUpdaterService
         if (_requireAuthenticodePublisher || !string.IsNullOrWhiteSpace(manifest.ExpectedPublisherThumbprint))
         {
             var sigResult = SignatureVerifier.VerifyAuthenticode(installerPath, true);
-            if (sigResult.State != SignatureState.Valid)
+            if (sigResult.State != SignatureTrustState.Trusted)
             {
                 return new AppUpdateCheckResult
                 {

@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using GarmeVo.Core.Models;
-using GarmeVo.Core.Runtime;
 using GarmeVo.Core.Safety;
 
 namespace GarmeVo.Core.Services;
@@ -527,7 +526,7 @@ public sealed class AuthService
                 ? _baseDir
                 : Path.Combine(_baseDir, "profiles", target.UserId);
 
-            LocalDataPreview preview = LocalDataService.BuildPreview(_baseDir, targetFolder, isGuestMode: target is null);
+            LocalDataPreview preview = LocalDataService.BuildPreview(_baseDir, targetFolder, isGuest: target is null);
             preview.RequiresPassword = target is not null
                 && target.Provider == "Email"
                 && !string.IsNullOrEmpty(target.PasswordHashBase64);
@@ -601,7 +600,7 @@ public sealed class AuthService
             LocalDataExportResult result = LocalDataService.ExportToZip(
                 _baseDir,
                 targetProfileFolder,
-                isGuestMode: target is null,
+                isGuest: target is null,
                 JsonSerializer.Serialize(accountSummary, JsonOptions),
                 targetFolder,
                 extraFiles);

@@ -10,7 +10,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using GarmeVo.Core.Models;
 using GarmeVo.Core.Safety;
-using GarmeVo.Core.Security;
 
 namespace GarmeVo.Core.Services;
 

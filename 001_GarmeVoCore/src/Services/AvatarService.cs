@@ -30,9 +30,6 @@ public sealed class AvatarSourceResult
     public string Message { get; init; } = string.Empty;
 }
 
-/// <summary>What kind of picture a buffer is, judged from its file signature.</summary>
-public enum AvatarImageFormat { Unknown, Png, Jpeg, WebP }
-
 /// <summary>The type and size of a picture, read straight from its header bytes.</summary>
 public readonly record struct AvatarImageHeader(AvatarImageFormat Format, int Width, int Height);
 

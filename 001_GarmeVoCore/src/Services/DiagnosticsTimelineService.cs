@@ -205,7 +205,7 @@ public sealed class DiagnosticsTimelineService
                     EventType = isCrash ? "Crash / Failure" : isWarning ? "Warning" : "System Event",
                     Message = msg.Length > 240 ? msg[..240] + "..." : msg,
                     Severity = isCrash ? SeverityTier.VerifiedProblem
-                             : isWarning ? SeverityTier.Issue : SeverityTier.Notice
+                             : isWarning ? SeverityTier.PotentialIssue : SeverityTier.OptionalSuggestion
                 });
             }
 

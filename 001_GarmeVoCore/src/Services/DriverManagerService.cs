@@ -1020,7 +1020,7 @@ namespace GarmeVo.Core.Services
                         IsSigned = isSigned,
                         Signer = o["Signer"]?.ToString()?.Trim() ?? (isSigned ? "Verified Signer" : "Unsigned"),
                         StatusSummary = isSigned ? "WHQL / Digitally Signed" : "Unsigned driver — verify source",
-                        Severity = isSigned ? SeverityTier.Ok : SeverityTier.NeedsReview
+                        Severity = isSigned ? SeverityTier.Healthy : SeverityTier.PotentialIssue
                     });
                 }
             }
