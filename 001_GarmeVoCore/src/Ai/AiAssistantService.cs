@@ -236,6 +236,30 @@ public sealed partial class AiAssistantService : System.IDisposable, ILocalDataC
         }
     }
 
+    /// <summary>Starts the installed Ollama app for the saved Ollama address and waits until it answers.</summary>
+    public Task<AiProviderStatus> StartOllamaAsync(CancellationToken ct = default) =>
+        WithOllamaAsync((ollama, config) => ollama.StartAsync(config, ct));
+
+    /// <summary>Downloads one of the guided models into Ollama at the saved address.</summary>
+    public Task<AiProviderStatus> PullOllamaModelAsync(string model, CancellationToken ct = default) =>
+        WithOllamaAsync((ollama, config) => ollama.PullAsync(config, model, ct));
+
+    async Task<AiProviderStatus> WithOllamaAsync(Func<OllamaProvider, AiProviderConfig, Task<AiProviderStatus>> call)
+    {
+        _gate.RequirePremium("ai_port");
+        var ollama = (OllamaProvider)_providers["ollama"];
+        LoadSettings().Providers.TryGetValue(ollama.Id, out AiProviderEntry? entry);
+        AiProviderConfig config = new() { BaseUrl = EffectiveBaseUrl(ollama, entry), Model = EffectiveModel(ollama, entry) };
+        try
+        {
+            return await call(ollama, config).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            return new AiProviderStatus { ProviderId = ollama.Id, Ok = false, State = "cancelled", Message = "Cancelled." };
+        }
+    }
+
     /// <summary>Send one message and get a reply plus optional guided proposals. Never runs anything.</summary>
     public async Task<AiChatResult> ChatAsync(string message, string? contextScope, CancellationToken ct = default)
     {

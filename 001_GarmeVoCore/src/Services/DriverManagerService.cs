@@ -793,9 +793,9 @@ namespace GarmeVo.Core.Services
                     if (File.Exists(p))
                     {
                         // Candidates and paths are tried in order, and the first existing file
-                        // wins. When only the Intel service executable is present, the candidate's
-                        // web address is returned in place of the service path.
-                        if (!string.IsNullOrWhiteSpace(c.Uri) && p.EndsWith("DSAService.exe", StringComparison.OrdinalIgnoreCase))
+                        // wins. When only a vendor's service executable is present (Intel DSA,
+                        // Lenovo Vantage), the candidate's address is returned in place of it.
+                        if (!string.IsNullOrWhiteSpace(c.Uri) && p.EndsWith("Service.exe", StringComparison.OrdinalIgnoreCase))
                             return (true, c.Name, c.Uri!, string.Empty);
                         return (true, c.Name, p, string.Empty);
                     }

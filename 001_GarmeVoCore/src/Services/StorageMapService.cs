@@ -204,10 +204,11 @@ public sealed class StorageMapService
                 // Every file enumerated counts toward maxFiles, including reparse points and
                 // unreadable files that add no size. This stops the walk of a very large branch
                 // early, so its size and count are partial.
-                if (++count > maxFiles)
+                if (count >= maxFiles)
                 {
                     break;
                 }
+                count++;
 
                 try
                 {
