@@ -109,7 +109,7 @@ public class BridgeRouterTests : IDisposable
     }
 
     [Fact]
-    public async Task ErrorPaths_UnknownActionMissingPayloadAndPremium()
+    public async Task ErrorPaths_UnknownActionAndMissingPayload()
     {
         var (unknown, _) = await _app.Send("cleanup.explode");
         Assert.Equal((false, "unknown_action"), (unknown.Ok, unknown.Error));
@@ -117,9 +117,15 @@ public class BridgeRouterTests : IDisposable
         var (blank, _) = await _app.Send("crash.get");
         Assert.False(blank.Ok);
         Assert.Contains("'id' is required", blank.Error);
+    }
 
-        var (premium, data) = await _app.Send("automation.runTaskNow", new { taskId = "auto_temp_cleanup" });
-        Assert.Equal((false, "premium_required:automation"), (premium.Ok, premium.Error));
-        Assert.Equal("automation", data.GetProperty("feature").GetString());
+    [Theory]
+    [InlineData("automation.runTaskNow", "automation")]
+    [InlineData("ai.createAgent", "ai_port")]
+    public async Task PremiumActions_AreRefusedWithoutPremium(string action, string feature)
+    {
+        var (response, data) = await _app.Send(action, new { taskId = "scheduled_system_scan", name = "Agent", permissions = new[] { "read_health" } });
+        Assert.Equal((false, "premium_required:" + feature), (response.Ok, response.Error));
+        Assert.Equal(feature, data.GetProperty("feature").GetString());
     }
 }
