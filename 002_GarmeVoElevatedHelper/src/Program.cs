@@ -47,8 +47,8 @@ public static class Program
         try
         {
             using var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
-            // This single 4-minute token covers connect, read and write together, not each step
-            // separately.
+            // This 4-minute token covers connecting and reading the request. The action takes no token,
+            // and the reply's write gets its own, so a DISM or SFC run longer than 4 minutes is still answered.
             using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(4));
 
             // If no server accepts within 15000 ms, ConnectAsync throws, and the catch below turns
@@ -74,7 +74,8 @@ public static class Program
 
             byte[] respBytes = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(resp, JsonOpts));
 
-            await ElevatedHelperClient.WriteFramedAsync(pipe, respBytes, cts.Token);
+            using var writeCts = new CancellationTokenSource(TimeSpan.FromMinutes(4));
+            await ElevatedHelperClient.WriteFramedAsync(pipe, respBytes, writeCts.Token);
 
             return resp.Success ? 0 : 1;
         }

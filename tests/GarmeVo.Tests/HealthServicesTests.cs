@@ -6,7 +6,7 @@ namespace GarmeVo.Tests;
 
 /// <summary>
 /// The health snapshot with what .NET reads portably (WMI probes stay unknown off Windows), the
-/// score rule, and the integrity check's refusal of unknown modes.
+/// score rule, the integrity check's refusal of unknown modes, and its reading of DISM's verdict.
 /// </summary>
 public sealed class HealthServicesTests : IDisposable
 {
@@ -64,5 +64,18 @@ public sealed class HealthServicesTests : IDisposable
             Assert.False(result.Success);
             Assert.StartsWith("Unknown integrity check", result.Summary);
         }
+    }
+
+    [Theory]
+    [InlineData("No component store corruption detected.", "found no corruption")]
+    [InlineData("The component store is repairable.", "can be repaired")]
+    [InlineData("The component store is not repairable.", "cannot repair")]
+    public void DismVerdict_ReadsDismsOwnVerdictLine(string verdictLine, string expected)
+    {
+        var output = "Deployment Image Servicing and Management tool\r\nVersion: 10.0.19041.3636\r\n\r\n" +
+                     "Image Version: 10.0.19045.5247\r\n\r\n" + verdictLine + "\r\nThe operation completed successfully.";
+        var verdict = FileSystemHealthService.DismVerdict(output);
+        Assert.NotNull(verdict);
+        Assert.Contains(expected, verdict.Value.Summary);
     }
 }

@@ -115,13 +115,13 @@ public sealed class FileSystemHealthService
         => new() { Mode = mode ?? string.Empty, Summary = $"Unknown integrity check '{mode}'. Use 'dism' or 'sfc'." };
 
     /// <summary>The check's own verdict line in plain words; null when none is recognised.</summary>
-    private static (bool Success, string Summary)? DismVerdict(string output)
+    internal static (bool Success, string Summary)? DismVerdict(string output)
     {
         if (output.Contains("No component store corruption detected", StringComparison.OrdinalIgnoreCase))
             return (true, "DISM found no corruption in the Windows component store.");
         if (output.Contains("component store is repairable", StringComparison.OrdinalIgnoreCase))
             return (true, "DISM found damage in the Windows component store that can be repaired (DISM /Online /Cleanup-Image /RestoreHealth).");
-        if (output.Contains("component store cannot be repaired", StringComparison.OrdinalIgnoreCase))
+        if (output.Contains("component store is not repairable", StringComparison.OrdinalIgnoreCase))
             return (true, "DISM found damage in the Windows component store that it cannot repair; an in-place Windows repair install may be needed.");
         return null;
     }
