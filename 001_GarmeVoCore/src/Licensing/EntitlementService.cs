@@ -102,6 +102,9 @@ public static class EntitlementService
             return false;
         }
 
+        // The reader makes a time written with an offset a local time: both are held as UTC from here.
+        parsed.ServerTimeUtc = AsUtc(parsed.ServerTimeUtc);
+        parsed.ValidUntilUtc = AsUtc(parsed.ValidUntilUtc);
         payload = parsed;
         error = EntitlementVerifyError.None;
         return true;

@@ -258,7 +258,7 @@ namespace GarmeVo.App.Bridge
             h["account.signOut"] = p => Done(FollowProfile(_auth.SignOutToGuest()));
             h["account.recoverPassword"] = p => Done(_auth.RecoverPasswordWithKey(
                 RequiredStr(p, "email"), RequiredStr(p, "recoveryKey"), RequiredStr(p, "newPassword")));
-            h["account.changePassword"] = p => Done(_auth.ChangePassword(RequiredStr(p, "currentPassword"), RequiredStr(p, "newPassword")));
+            h["account.changePassword"] = p => Done(_auth.ChangePassword(Str(p, "currentPassword") ?? string.Empty, RequiredStr(p, "newPassword")));
             h["account.updateProfile"] = p => Done(_auth.UpdateProfile(Str(p, "displayName"), Str(p, "syncFolderPath")));
             h["account.setAvatar"] = p => Done(_auth.SetAvatar(Str(p, "pngDataUrl")));
             h["account.removeAvatar"] = p => Done(_auth.RemoveAvatar());
