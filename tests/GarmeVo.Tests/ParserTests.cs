@@ -28,10 +28,12 @@ public class ParserTests
         Assert.Empty(proposals);
     }
 
-    [Fact]
-    public void ProposalParser_RemovesDangerousCodeAndFallsBackToDefaultLabel()
+    [Theory]
+    [InlineData("```\nreg delete HKLM\\Software /f\n```")]
+    [InlineData("```reg delete HKLM\\Software /f```")]
+    public void ProposalParser_RemovesDangerousCodeAndFallsBackToDefaultLabel(string block)
     {
-        var (text, proposals) = AiProposalParser.Parse("Run this:\n```\nreg delete HKLM\\Software /f\n```\n" +
+        var (text, proposals) = AiProposalParser.Parse("Run this:\n" + block + "\n" +
                                                        """[{"type":"suggest","route":"startup"}]""");
         Assert.DoesNotContain("reg delete", text);
         Assert.Equal("Open Startup", Assert.Single(proposals).Label);

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using GarmeVo.Core.Licensing;
+using GarmeVo.Core.Safety;
 
 namespace GarmeVo.Tests;
 
@@ -39,5 +40,13 @@ public class PolicyTests
     {
         JsonElement? element = payload is null ? null : JsonDocument.Parse(payload).RootElement;
         Assert.Equal(feature, PremiumActionPolicy.GetRequiredFeature(action, element));
+    }
+
+    [Fact]
+    public void PathGuard_RefusesTheFoldersThatHoldProfilesAndSharedSettings()
+    {
+        string profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        foreach (var folder in new[] { Path.GetDirectoryName(profile)!, Path.Combine(profile, "AppData"), Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) })
+            Assert.False(PathGuard.ValidateDeletion(folder).Safe, folder);
     }
 }

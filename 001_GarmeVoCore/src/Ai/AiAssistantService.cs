@@ -216,7 +216,9 @@ public sealed partial class AiAssistantService : System.IDisposable, ILocalDataC
         string? apiKey = AiKeyVault.Load(_keysPath).TryGetValue(id, out string? key) ? key : null;
         AiProviderConfig config = new()
         {
-            BaseUrl = !string.IsNullOrWhiteSpace(baseUrl) ? baseUrl : EffectiveBaseUrl(provider, entry),
+            // As in Configure, a typed URL counts only for a provider that allows custom URLs; the
+            // provider's CheckAsync validates it before anything is sent.
+            BaseUrl = !string.IsNullOrWhiteSpace(baseUrl) && provider.Describe().AllowsCustomBaseUrl ? baseUrl : EffectiveBaseUrl(provider, entry),
             Model = !string.IsNullOrWhiteSpace(model) ? model.Trim() : EffectiveModel(provider, entry),
             ApiKey = apiKey,
         };

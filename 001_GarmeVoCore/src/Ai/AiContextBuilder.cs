@@ -89,7 +89,7 @@ only open a screen; the user decides there. Omit the block if no screen is usefu
                 // A false flag cannot tell "disabled" from "not detected", so both print the same
                 // text.
                 sb.AppendLine(ci, $"- Antivirus real-time protection: {(h.DefenderRealTimeEnabled ? "on" : "off or unknown")}");
-                sb.AppendLine(ci, $"- System Restore points: {h.RestorePointCount}{(h.LatestRestorePointDate is DateTime rt ? $" (latest {rt:yyyy-MM-dd})" : "")}");
+                sb.AppendLine(ci, $"- System Restore points: {h.RestorePointCount}{(h.LatestRestorePointDate is DateTime rt ? $" (latest {rt.ToString("yyyy-MM-dd", ci)})" : "")}");
 
                 // Findings: the issues the scan raised (plain DTO fields only - no IDs/paths).
                 List<FindingItem> issues = h.Findings.Where(f => f.Severity != SeverityTier.Healthy).Take(12).ToList();

@@ -27,7 +27,7 @@ public static partial class AiProposalParser {
     /// The body match is lazy, so each fence pairs with the next closing fence. An unclosed fence
     /// never matches and stays in the text unchanged.
     /// </summary>
-    [GeneratedRegex("```[ \\t]*(?<lang>[A-Za-z0-9_\\-]*)[ \\t]*\\r?\\n?(?<body>[\\s\\S]*?)```", RegexOptions.CultureInvariant)]
+    [GeneratedRegex("```[ \\t]*(?<lang>[A-Za-z0-9_\\-]*)[ \\t]*(?<nl>\\r?\\n?)(?<body>[\\s\\S]*?)```", RegexOptions.CultureInvariant)]
     private static partial Regex FenceRegex();
 
     // Things a model says that must never reach a PowerShell runspace or a
@@ -47,6 +47,7 @@ public static partial class AiProposalParser {
         // A null reply is treated as empty, which gives empty text and no proposals.
         var text = raw ?? string.Empty;
         var proposals = new List<AiProposal>();
+        var stripped = false;
 
         text = FenceRegex().Replace(text, m => {
             var lang = m.Groups["lang"].Value.Trim().ToLowerInvariant();
@@ -59,12 +60,14 @@ public static partial class AiProposalParser {
                 proposals.AddRange(ParseJson(body));
                 // A block tagged as actions is always removed, even when none of its entries
                 // validate. Its JSON never shows as prose.
+                stripped = true;
                 return string.Empty;
             }
 
             // Non-proposal block: drop if it looks like a command, otherwise
             // keep it (code samples in explanations are fine and non-executable).
-            return LooksDangerous(body)
+            // Without a line break after it, the "tag" is the first word of a one-line block.
+            return LooksDangerous(body) || (m.Groups["nl"].Length == 0 && LooksDangerous(lang + " " + body))
                 ? "\n[Removed: Telsavo does not suggest commands that change your system. Use the Telsavo screens instead.]\n"
                 : m.Value;
         });
@@ -79,6 +82,7 @@ public static partial class AiProposalParser {
             proposals.AddRange(ParseJson(tail));
             // When the reply is nothing but the array, the visible text becomes empty.
             text = lastLine >= 0 ? trimmed[..lastLine] : string.Empty;
+            stripped = true;
         }
 
         // Duplicates are keyed on type plus route, and the first one seen wins, so a later block
@@ -92,9 +96,9 @@ public static partial class AiProposalParser {
 
         var visible = CollapseBlankLines(text).Trim();
 
-        // When parsing produced no actions, drop a lead-in the model left
+        // When a block was removed but parsing produced no actions, drop a lead-in the model left
         // dangling right before the removed block ("Here are the steps:").
-        if (valid.Count == 0) visible = DropDanglingLeadIn(visible);
+        if (valid.Count == 0 && stripped) visible = DropDanglingLeadIn(visible);
 
         return (visible, valid);
     }

@@ -23,7 +23,7 @@ public static partial class AiProposalParser
 
     // Fenced code blocks, any language tag. An empty or json tag is accepted ONLY when the
     // body is the actions shape with a valid Telsavo route — the catalogue is the real filter.
-    [GeneratedRegex("```[ \\t]*(?<lang>[A-Za-z0-9_\\-]*)[ \\t]*\\r?\\n?(?<body>[\\s\\S]*?)```", RegexOptions.CultureInvariant)]
+    [GeneratedRegex("```[ \\t]*(?<lang>[A-Za-z0-9_\\-]*)[ \\t]*(?<nl>\\r?\\n?)(?<body>[\\s\\S]*?)```", RegexOptions.CultureInvariant)]
     private static partial Regex FenceRegex();
 
     // Commands that would modify or damage the machine. Telsavo never asks the model to produce
@@ -62,8 +62,9 @@ public static partial class AiProposalParser
             }
 
             // Only fences that are not proposal blocks reach this. A matching block is dropped
-            // whole, not edited.
-            if (LooksDangerous(body))
+            // whole, not edited. Without a line break after it, the "tag" is the first word of a
+            // one-line block, so it is checked with the body.
+            if (LooksDangerous(body) || (m.Groups["nl"].Length == 0 && LooksDangerous(lang + " " + body)))
             {
                 return "\n[Removed: Telsavo does not suggest commands that change your system. Use the Telsavo screens instead.]\n";
             }

@@ -409,7 +409,7 @@ public static class SignatureVerifier
     private const int TRUST_E_NOSIGNATURE = unchecked((int)0x800B0100);
     private const int TRUST_E_SUBJECT_FORM_UNKNOWN = unchecked((int)0x800B0003);
     private const int TRUST_E_PROVIDER_UNKNOWN = unchecked((int)0x800B0001);
-    private const int CERT_E_REVOCATION_FAILURE = unchecked((int)0x800B010D);
+    private const int CERT_E_REVOCATION_FAILURE = unchecked((int)0x800B010E);
     private const int CRYPT_E_NO_REVOCATION_CHECK = unchecked((int)0x80092012);
 
     private const uint CERT_QUERY_OBJECT_FILE = 1;

@@ -131,17 +131,19 @@ public static class ElevatedHelperClient
 
         // Verify the helper's signature matches the main application (if the main host is signed)
         var mainHost = Environment.ProcessPath;
-        // The thumbprint comparison happens only when the host itself verifies as Valid. Otherwise
-        // the helper is launched without it.
+        // The thumbprint comparison happens whenever the host is signed, whether or not its
+        // signature verifies. Only an unsigned host launches the helper without it.
         if (!string.IsNullOrWhiteSpace(mainHost) && File.Exists(mainHost))
         {
             var mainSig = GarmeVo.Core.Helpers.SignatureVerifier.VerifyAuthenticode(mainHost, allowOnlineRevocation: false);
-            if (mainSig.State == GarmeVo.Core.Helpers.SignatureTrustState.Trusted)
+            if (mainSig.State != GarmeVo.Core.Helpers.SignatureTrustState.Unsigned)
             {
                 var helperSig = GarmeVo.Core.Helpers.SignatureVerifier.VerifyAuthenticode(helperPath, allowOnlineRevocation: false);
-                // Both files must be validly signed by the same certificate. Thumbprints are
-                // compared case-insensitively because hex casing can differ.
-                if (helperSig.State != GarmeVo.Core.Helpers.SignatureTrustState.Trusted ||
+                // Both files must be signed by the same certificate, and the helper must verify as
+                // Valid, or as Unverifiable when the host's revocation status is unknown too.
+                // Thumbprints are compared case-insensitively because hex casing can differ.
+                if ((helperSig.State != GarmeVo.Core.Helpers.SignatureTrustState.Trusted &&
+                     !(helperSig.State == GarmeVo.Core.Helpers.SignatureTrustState.Unverifiable && mainSig.State == helperSig.State)) ||
                     !string.Equals(mainSig.Thumbprint, helperSig.Thumbprint, StringComparison.OrdinalIgnoreCase))
                 {
                     return new ElevatedHelperResponse

@@ -187,9 +187,10 @@ public static class PathGuard
             }
         }
 
-        // Only the Windows folder itself is blocked here. Its other subfolders are blocked only
-        // when a prefix below names them.
-        if (normalized.Equals(WindowsDir, StringComparison.OrdinalIgnoreCase))
+        // Only the Windows and ProgramData folders themselves are blocked here. Their other
+        // subfolders are blocked only when a prefix below names them.
+        if (normalized.Equals(WindowsDir, StringComparison.OrdinalIgnoreCase) ||
+            normalized.Equals(ProgramDataDir, StringComparison.OrdinalIgnoreCase))
         {
             return true;
         }
@@ -235,6 +236,16 @@ public static class PathGuard
 
         var userProfile = Normalize(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
         if (normalized.Equals(userProfile, StringComparison.OrdinalIgnoreCase))
+        {
+            return true;
+        }
+
+        // The folder holding every profile, and any profile's AppData folder, are roots too.
+        var usersRoot = Path.GetDirectoryName(userProfile);
+        if (!string.IsNullOrEmpty(usersRoot) &&
+            (normalized.Equals(usersRoot, StringComparison.OrdinalIgnoreCase) ||
+             (Path.GetFileName(normalized).Equals("AppData", StringComparison.OrdinalIgnoreCase) &&
+              string.Equals(Path.GetDirectoryName(Path.GetDirectoryName(normalized)), usersRoot, StringComparison.OrdinalIgnoreCase))))
         {
             return true;
         }

@@ -175,67 +175,76 @@ public sealed class AppInventoryAndUnusedService
 
                     foreach (var subName in root.GetSubKeyNames())
                     {
-                        using var sub = root.OpenSubKey(subName);
-                        if (sub is null) continue;
-
-                        var nameObj = sub.GetValue("DisplayName");
-                        var name = nameObj?.ToString()?.Trim();
-                        if (string.IsNullOrWhiteSpace(name)) continue;
-
-                        // Filtering system components and updates
-                        int isSystemInt = Convert.ToInt32(sub.GetValue("SystemComponent") ?? 0);
-                        if (isSystemInt == 1) continue;
-
-                        var parent = sub.GetValue("ParentKeyName")?.ToString();
-                        // Entries with a ParentKeyName belong to a parent product and are not
-                        // listed as separate apps.
-                        if (!string.IsNullOrWhiteSpace(parent)) continue;
-
-                        if (name.StartsWith("Update for ", StringComparison.OrdinalIgnoreCase) ||
-                            name.StartsWith("Security Update ", StringComparison.OrdinalIgnoreCase))
-                            continue;
-
-                        var publisher = sub.GetValue("Publisher")?.ToString()?.Trim() ?? "Unknown Publisher";
-                        var version = sub.GetValue("DisplayVersion")?.ToString()?.Trim() ?? string.Empty;
-                        var hiveTag = hive == Registry.LocalMachine ? "LM" : "CU";
-                        var bitness = rootPath.Contains("WOW6432Node", StringComparison.OrdinalIgnoreCase) ? "x86" : "x64";
-
-                        // Cross-hive duplicate prevention: one row per (name + version + hive + bitness).
-                        if (!seenKeys.Add($"{name}|{version}|{hiveTag}|{bitness}")) continue;
-
-                        var loc = sub.GetValue("InstallLocation")?.ToString()?.Trim().Trim('"') ?? string.Empty;
-                        var icon = sub.GetValue("DisplayIcon")?.ToString()?.Trim() ?? string.Empty;
-                        var uninst = sub.GetValue("UninstallString")?.ToString()?.Trim() ?? string.Empty;
-                        var help = sub.GetValue("URLInfoAbout")?.ToString()?.Trim() ?? sub.GetValue("HelpLink")?.ToString()?.Trim() ?? string.Empty;
-                        var installDate = ParseInstallDate(sub.GetValue("InstallDate")?.ToString());
-
-                        // Get bytes from EstimatedSize (KB)
-                        long regSize = 0;
-                        try { regSize = Convert.ToInt64(sub.GetValue("EstimatedSize") ?? 0); } catch { }
-                        // EstimatedSize is in KB, so 51200 becomes 52,428,800 bytes. Zero,
-                        // negative or unreadable values become 0 and "Not Reported".
-                        var sizeBytes = regSize > 0 ? regSize * 1024 : 0;
-                        var sizeSrc = sizeBytes > 0 ? "Registry Estimate" : "Not Reported";
-
-                        // Resolve missing install location from DisplayIcon
-                        if (string.IsNullOrWhiteSpace(loc) && !string.IsNullOrWhiteSpace(icon))
+                        try
                         {
-                            // The icon's folder becomes the install location only if it is not a
-                            // shared root. An icon in a shared folder such as C:\Windows\System32
-                            // then leaves the location empty.
-                            var exeFromIcon = SignatureVerifier.ExtractExecutablePath(icon.Split(',')[0]);
-                            if (System.IO.File.Exists(exeFromIcon))
+                            using var sub = root.OpenSubKey(subName);
+                            if (sub is null) continue;
+
+                            var nameObj = sub.GetValue("DisplayName");
+                            var name = nameObj?.ToString()?.Trim();
+                            if (string.IsNullOrWhiteSpace(name)) continue;
+
+                            // Filtering system components and updates
+                            int isSystemInt = Convert.ToInt32(sub.GetValue("SystemComponent") ?? 0);
+                            if (isSystemInt == 1) continue;
+
+                            var parent = sub.GetValue("ParentKeyName")?.ToString();
+                            // Entries with a ParentKeyName belong to a parent product and are not
+                            // listed as separate apps.
+                            if (!string.IsNullOrWhiteSpace(parent)) continue;
+
+                            if (name.StartsWith("Update for ", StringComparison.OrdinalIgnoreCase) ||
+                                name.StartsWith("Security Update ", StringComparison.OrdinalIgnoreCase))
+                                continue;
+
+                            var publisher = sub.GetValue("Publisher")?.ToString()?.Trim() ?? "Unknown Publisher";
+                            var version = sub.GetValue("DisplayVersion")?.ToString()?.Trim() ?? string.Empty;
+                            var hiveTag = hive == Registry.LocalMachine ? "LM" : "CU";
+                            var bitness = rootPath.Contains("WOW6432Node", StringComparison.OrdinalIgnoreCase) ? "x86" : "x64";
+
+                            // Cross-hive duplicate prevention: one row per (name + version + hive + bitness).
+                            if (!seenKeys.Add($"{name}|{version}|{hiveTag}|{bitness}")) continue;
+
+                            var loc = sub.GetValue("InstallLocation")?.ToString()?.Trim().Trim('"') ?? string.Empty;
+                            var icon = sub.GetValue("DisplayIcon")?.ToString()?.Trim() ?? string.Empty;
+                            var uninst = sub.GetValue("UninstallString")?.ToString()?.Trim() ?? string.Empty;
+                            var help = sub.GetValue("URLInfoAbout")?.ToString()?.Trim() ?? sub.GetValue("HelpLink")?.ToString()?.Trim() ?? string.Empty;
+                            var installDate = ParseInstallDate(sub.GetValue("InstallDate")?.ToString());
+
+                            // Get bytes from EstimatedSize (KB)
+                            long regSize = 0;
+                            try { regSize = Convert.ToInt64(sub.GetValue("EstimatedSize") ?? 0); } catch { }
+                            // EstimatedSize is in KB, so 51200 becomes 52,428,800 bytes. Zero,
+                            // negative or unreadable values become 0 and "Not Reported".
+                            var sizeBytes = regSize > 0 ? regSize * 1024 : 0;
+                            var sizeSrc = sizeBytes > 0 ? "Registry Estimate" : "Not Reported";
+
+                            // Resolve missing install location from DisplayIcon
+                            if (string.IsNullOrWhiteSpace(loc) && !string.IsNullOrWhiteSpace(icon))
                             {
-                                var parentDir = System.IO.Path.GetDirectoryName(exeFromIcon);
-                                if (IsSafeDedicatedAppFolder(parentDir))
+                                // The icon's folder becomes the install location only if it is not a
+                                // shared root. An icon in a shared folder such as C:\Windows\System32
+                                // then leaves the location empty.
+                                var exeFromIcon = SignatureVerifier.ExtractExecutablePath(icon.Split(',')[0]);
+                                if (System.IO.File.Exists(exeFromIcon))
                                 {
-                                    loc = parentDir;
+                                    var parentDir = System.IO.Path.GetDirectoryName(exeFromIcon);
+                                    if (IsSafeDedicatedAppFolder(parentDir))
+                                    {
+                                        loc = parentDir;
+                                    }
                                 }
                             }
-                        }
 
-                        // This Id format is exactly what LooksLikeAppId recognises.
-                        rawEntries.Add(($"{hiveTag}:{bitness}:{subName}", name, publisher, version, installDate, loc, icon, uninst, help, sizeBytes, sizeSrc));
+                            // This Id format is exactly what LooksLikeAppId recognises.
+                            rawEntries.Add(($"{hiveTag}:{bitness}:{subName}", name, publisher, version, installDate, loc, icon, uninst, help, sizeBytes, sizeSrc));
+                        }
+                        catch (Exception ex)
+                        {
+                            // An entry that cannot be read is logged and skipped, and the rest of the
+                            // root is still read.
+                            _log.LogError("AppInventoryAndUnusedService", ex);
+                        }
                     }
                 }
                 catch (Exception ex)
@@ -331,6 +340,9 @@ public sealed class AppInventoryAndUnusedService
             if (trimmed.StartsWith("msiexec", StringComparison.OrdinalIgnoreCase))
             {
                 var argsPart = trimmed.Length > 7 ? trimmed.Substring(7).Trim() : string.Empty;
+                // The usual "MsiExec.exe /X{product}" form leaves the extension in front of the
+                // arguments, so it is dropped.
+                if (argsPart.StartsWith(".exe", StringComparison.OrdinalIgnoreCase)) argsPart = argsPart.Substring(4).Trim();
                 // In msiexec, /I installs and /X removes. A registered "/I{product}" is switched
                 // to /X so the launch uninstalls. This only happens when no /X is already present.
                 // Replace is case-insensitive and rewrites every "/I" occurrence.
@@ -364,7 +376,7 @@ public sealed class AppInventoryAndUnusedService
 
             // The process is not awaited, so the log and the result record only that the launch
             // happened, not that the uninstall finished.
-            Process.Start(startInfo);
+            Process.Start(startInfo)?.Dispose();
 
             await _log.RecordAsync(new ActionLogEntry
             {
@@ -901,7 +913,7 @@ public sealed class AppInventoryAndUnusedService
             var sPath = sig.PathOrExe;
 
             // Match 1: Executable name equals display icon executable name
-            if (!string.IsNullOrWhiteSpace(cleanIcon) && cleanIcon.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) && sPath.Contains(cleanIcon, StringComparison.OrdinalIgnoreCase))
+            if (!string.IsNullOrWhiteSpace(cleanIcon) && cleanIcon.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) && Path.GetFileName(sPath).Equals(cleanIcon, StringComparison.OrdinalIgnoreCase))
             {
                 isMatch = true;
             }

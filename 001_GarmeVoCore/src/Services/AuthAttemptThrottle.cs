@@ -176,6 +176,7 @@ namespace GarmeVo.Core.Services
         void Save()
         {
             // Best-effort: a read-only state file MUST degrade to in-memory throttling rather than fail logins.
+            string? tmp = null;
             try
             {
                 var dir = Path.GetDirectoryName(_file);
@@ -184,13 +185,15 @@ namespace GarmeVo.Core.Services
                 if (_encrypt) bytes = AuthService.ProtectDpapiCurrentUser(bytes);
                 // Writing to a unique temp name and then replacing the file means a reader never
                 // sees a half-written state file.
-                var tmp = $"{_file}.{Guid.NewGuid():N}.tmp";
+                tmp = $"{_file}.{Guid.NewGuid():N}.tmp";
                 File.WriteAllBytes(tmp, bytes);
                 File.Move(tmp, _file, true);
             }
             catch
             {
-                // ignore — the throttle still holds its state in memory this session.
+                // ignore — the throttle still holds its state in memory this session. A temp file
+                // that was written is removed, so failed saves leave nothing behind.
+                try { if (tmp != null) File.Delete(tmp); } catch { }
             }
         }
 

@@ -1357,11 +1357,11 @@ public sealed class AuthService
             string rawJson = Encoding.UTF8.GetString(plainBytes);
             return JsonSerializer.Deserialize<List<StoredAccountRecord>>(rawJson, JsonOptions) ?? new List<StoredAccountRecord>();
         }
-        catch
+        catch (Exception ex)
         {
-            // Any read, decrypt or parse failure yields an empty list. Callers cannot tell an
-            // unreadable vault from an empty one.
-            return new List<StoredAccountRecord>();
+            // A vault that exists but cannot be read, decrypted or parsed is never taken as empty,
+            // so no caller saves a list without the stored accounts over it.
+            throw new InvalidOperationException("Telsavo could not read its local account store. Please try again.", ex);
         }
     }
 

@@ -398,7 +398,9 @@ public sealed class AutomationService : IDisposable
             Summary = $"[{trigger}] {task.Name}: {entry.Summary}",
             BytesAffected = entry.BytesReclaimed,
             ItemsCount = entry.ItemsAffected,
-            Reversible = true
+            // Monitors change nothing and the temp cleanup deletes permanently, so no run can be
+            // undone.
+            Reversible = false
         });
 
         SafeEmit("automation.status", new { isRunning = false, taskId = task.Id, taskName = task.Name, result = entry });

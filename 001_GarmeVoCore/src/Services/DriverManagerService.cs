@@ -140,8 +140,9 @@ namespace GarmeVo.Core.Services
                 return new SafetyActionResult { Success = false, RequiresElevation = true, Message = "Exporting a full backup of your installed third-party drivers via pnputil requires Administrator privileges." };
             }
 
-            // The folder name has minute resolution, for example "drivers-yyyyMMdd-HHmm".
-            var targetDir = Path.Combine(_log.BackupDirectory, $"drivers-{DateTime.Now:yyyyMMdd-HHmm}");
+            // The folder name has second resolution, for example "drivers-yyyyMMdd-HHmmss", so a
+            // second export never reuses an earlier one's folder.
+            var targetDir = Path.Combine(_log.BackupDirectory, $"drivers-{DateTime.Now:yyyyMMdd-HHmmss}");
             Directory.CreateDirectory(targetDir);
             bool ok;
             int count;

@@ -397,9 +397,11 @@ namespace GarmeVo.Core.Services
             }
             foreach (var pattern in SharedFilePatterns)
             {
+                // Each leftover is reported under the history file whose name begins its pattern.
+                var label = SharedFiles.First(f => pattern.StartsWith(Path.GetFileNameWithoutExtension(f.File), StringComparison.Ordinal)).Name;
                 foreach (var file in SafeGlob(root, pattern))
                 {
-                    DeleteFileChecked(root, file, "Action history", report);
+                    DeleteFileChecked(root, file, label, report);
                 }
             }
             // These folders are emptied but kept. A folder containing any link is reported as

@@ -442,9 +442,12 @@ public sealed class WingetUpdateService
 
             if (!string.IsNullOrWhiteSpace(expectedVersion))
             {
-                // A leading 'v' is dropped, so an expected "v2.1" is searched for as "2.1".
+                // A leading 'v' is dropped, so an expected "v2.1" is searched for as "2.1". Only the
+                // installed-version column counts: an outdated row shows the expected version in
+                // its Available column.
                 var cleanExpected = expectedVersion.Trim().TrimStart('v', 'V');
-                if (verifyOut.Contains(cleanExpected, StringComparison.OrdinalIgnoreCase))
+                var listed = ParseUpgradeOutput(verifyOut).FirstOrDefault(u => u.PackageId.Equals(packageId, StringComparison.OrdinalIgnoreCase));
+                if (listed is not null && listed.InstalledVersion.Contains(cleanExpected, StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }
@@ -472,7 +475,7 @@ public sealed class WingetUpdateService
 
     public async Task<SafetyActionResult> ExportAppBlueprintAsync()
     {
-        var outPath = System.IO.Path.Combine(_log.BackupDirectory, $"Telsavo-AppBlueprint-{DateTime.Now:yyyyMMdd-HHmm}.json");
+        var outPath = System.IO.Path.Combine(_log.BackupDirectory, $"Telsavo-AppBlueprint-{DateTime.Now:yyyyMMdd-HHmmss}.json");
         bool ok;
         string msg;
 
