@@ -415,6 +415,10 @@ namespace GarmeVo.App
                 else if (!enabled && _trayIcon != null)
                 {
                     _trayIcon.Visible = false;
+                    // The menu and a loaded icon belong to this tray icon; the shared shield icon
+                    // is left alone.
+                    _trayIcon.ContextMenuStrip?.Dispose();
+                    if (_trayIcon.Icon != System.Drawing.SystemIcons.Shield) _trayIcon.Icon?.Dispose();
                     _trayIcon.Dispose();
                     _trayIcon = null;
                 }
