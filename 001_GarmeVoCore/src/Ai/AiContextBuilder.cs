@@ -7,8 +7,7 @@ namespace GarmeVo.Core.Ai;
 /// <summary>
 /// Token-efficient Telsavo context compressor. Builds the knowledge pack for the AI
 /// layer from Telsavo results already in memory (no WMI/process enumeration on
-/// this path). Pure string assembly — never mutates the data it reads — so the resulting prompt
-/// text can be compared byte-for-byte before/after.
+/// this path). Pure string assembly — never mutates the data it reads.
 /// </summary>
 public static class AiContextBuilder
 {
@@ -63,16 +62,16 @@ only open a screen; the user decides there. Omit the block if no screen is usefu
                 sections.Add("Health summary");
                 sb.AppendLine("## PC health (latest Telsavo check)");
                 // Invariant culture keeps numbers and dates in one fixed format whatever the
-                // user's locale, so the text stays byte-comparable.
+                // user's locale.
                 sb.AppendLine(ci, $"- Score: {h.OverallScore}/100 ({h.OverallStatus}). {h.HeadlineMessage}");
                 if (!string.IsNullOrWhiteSpace(h.OsCaption))
                     sb.AppendLine($"- Windows: {h.OsCaption} {h.OsVersion}".TrimEnd());
-                sb.AppendLine(ci, $"- CPU use: {h.CpuUsagePercent:0}% · Memory use: {h.RamUsagePercent:0}% of {Gb(h.TotalRamBytes)} · Uptime: {h.UptimeHours:0.#} h");
+                sb.AppendLine(ci, $"- CPU use: {h.CpuUsagePercent:0}% · Memory use: {h.RamUsagePercent:0}% of {FormatSize(h.TotalRamBytes)} · Uptime: {h.UptimeHours:0.#} h");
 
                 // Limits of 6 drives and 4 disks keep the context small. The trailing backslash is
                 // trimmed, so "C:\" prints as "C:".
                 foreach (VolumeHealthInfo v in h.Volumes.Take(6))
-                    sb.AppendLine(ci, $"- Drive {v.Name.TrimEnd('\\')}: {v.UsedPercent:0}% used, {Gb(v.FreeBytes)} free ({v.Severity})");
+                    sb.AppendLine(ci, $"- Drive {v.Name.TrimEnd('\\')}: {v.UsedPercent:0}% used, {FormatSize(v.FreeBytes)} free ({v.Severity})");
 
                 foreach (PhysicalDiskHealthInfo d in h.PhysicalDisks.Take(4))
                 {
@@ -94,7 +93,7 @@ only open a screen; the user decides there. Omit the block if no screen is usefu
                 // Findings: the issues the scan raised (plain DTO fields only - no IDs/paths).
                 List<FindingItem> issues = h.Findings.Where(f => f.Severity != SeverityTier.Healthy).Take(12).ToList();
                 // Findings live inside the health block, so without a health snapshot no findings
-                // are written even if they exist. Only non-Ok findings are kept, at most 12.
+                // are written even if they exist. Only non-Healthy findings are kept, at most 12.
                 if (issues.Count > 0)
                 {
                     sections.Add("Findings");
@@ -104,14 +103,14 @@ only open a screen; the user decides there. Omit the block if no screen is usefu
                         sb.Append(ci, $"- [{f.Severity}] {f.Title}");
                         if (!string.IsNullOrWhiteSpace(f.Explanation)) sb.Append(" — ").Append(f.Explanation);
                         if (!string.IsNullOrWhiteSpace(f.Recommendation)) sb.Append(" Recommendation: ").Append(f.Recommendation);
-                        if (f.ReclaimableBytes > 0) sb.Append(ci, $" ({Gb(f.ReclaimableBytes)} reclaimable)");
+                        if (f.ReclaimableBytes > 0) sb.Append(ci, $" ({FormatSize(f.ReclaimableBytes)} reclaimable)");
                         sb.AppendLine(ci, $" (screen: {f.ActionRoute})");
                     }
                 }
             }
         }
 
-        // --- Detail sections: "all" (default) includes every cached feature result; other scopes slice.
+        // --- Detail sections: "all" (default) includes every cached feature result; other scopes include none of them.
         bool includeAll = scope == "all" && data != null;
 
         if (includeAll && data.Cleanup != null)
@@ -119,10 +118,10 @@ only open a screen; the user decides there. Omit the block if no screen is usefu
             sections.Add("Cleanup scan totals");
             DiskCleanupScanResult cl = data.Cleanup;
             sb.AppendLine("## Disk Cleanup (last scan)");
-            sb.AppendLine(ci, $"- Reclaimable: {Gb(cl.TotalReclaimableBytes)} in total, {Gb(cl.SafeReclaimableBytes)} safe");
+            sb.AppendLine(ci, $"- Reclaimable: {FormatSize(cl.TotalReclaimableBytes)} in total, {FormatSize(cl.SafeReclaimableBytes)} safe");
             // Categories with no bytes are dropped, and the five largest are shown.
             foreach (CleanupCategoryInfo c in cl.Categories.Where(x => x.TotalBytes > 0).OrderByDescending(x => x.TotalBytes).Take(5))
-                sb.AppendLine(ci, $"- {c.Name}: {Gb(c.TotalBytes)} ({c.RiskLevel})");
+                sb.AppendLine(ci, $"- {c.Name}: {FormatSize(c.TotalBytes)} ({c.RiskLevel})");
         }
 
         if (includeAll && data.AppUpdates != null)
@@ -154,15 +153,15 @@ only open a screen; the user decides there. Omit the block if no screen is usefu
             sections.Add("Driver summary");
             DriverAuditResult dv = data.Drivers;
             sb.AppendLine("## Drivers (last audit)");
-            sb.AppendLine(ci, $"- Devices with problems: {dv.FaultyDevices.Count}; old driver packages that could be removed: {dv.SupersededCount} ({Gb(dv.SupersededBytes)})");
+            sb.AppendLine(ci, $"- Devices with problems: {dv.FaultyDevices.Count}; old driver packages that could be removed: {dv.SupersededCount} ({FormatSize(dv.SupersededBytes)})");
         }
 
         // Screen catalogue — always last so the "route" values are ready for the model's proposal block.
         sections.Add("List of Telsavo screens");
         sb.AppendLine("## Telsavo screens (route: what it does)");
         // The screens appear in the order AiTelsavoCatalogue.Screens enumerates them.
-        foreach (KeyValuePair<string, (string Name, string Purpose)> kv in AiTelsavoCatalogue.Screens)
-            sb.AppendLine(ci, $"- {kv.Key}: {kv.Value.Name} — {kv.Value.Purpose}");
+        foreach (KeyValuePair<string, (string Title, string Description)> kv in AiTelsavoCatalogue.Screens)
+            sb.AppendLine(ci, $"- {kv.Key}: {kv.Value.Title} — {kv.Value.Description}");
 
         string text = sb.ToString();
         // The cut is a raw character cut at MaxContextChars, so the screen list, written last, is
@@ -174,7 +173,7 @@ only open a screen; the user decides there. Omit the block if no screen is usefu
     }
 
     /// <summary>Size formatter for the context text (≥1 GB shown in GB, otherwise MB).</summary>
-    private static string Gb(long bytes)
+    private static string FormatSize(long bytes)
     {
         // Zero and negative sizes both print "0 MB". For example, 1 610 612 736 bytes gives "1.5
         // GB" and 524 288 000 bytes gives "500 MB".

@@ -25,7 +25,7 @@ public static class AiHttp
     public static HttpMessageHandler CreateDefaultHandler() => new SocketsHttpHandler
     {
         AllowAutoRedirect = false, // a redirect could strip or reroute the API key
-        AutomaticDecompression = System.Net.DecompressionMethods.All,
+        AutomaticDecompression = DecompressionMethods.All,
         ConnectTimeout = TimeSpan.FromSeconds(10)
     };
 

@@ -54,7 +54,7 @@ public sealed record AiConversationTurn
     public DateTime AtUtc { get; init; } = DateTime.UtcNow;
 }
 
-/// <summary>Result of a <c>chat.send</c> call. <see cref="Reply"/> is empty and
+/// <summary>Result of an <c>ai.assistant.chat</c> call. <see cref="Reply"/> is empty and
 /// <see cref="Success"/> false on failure, with a stable <see cref="ErrorCode"/>
 /// and a plain, user-safe <see cref="Message"/>.</summary>
 public sealed record AiChatResult
@@ -75,7 +75,7 @@ public sealed record AiChatResult
     public string ProviderId { get; init; } = string.Empty;
     /// <summary>Model the provider reported using, when available.</summary>
     public string? Model { get; init; }
-    /// <summary>Preview lines of the context actually sent.</summary>
+    /// <summary>Titles of the context sections actually sent.</summary>
     public List<string> ContextShared { get; init; } = new();
 }
 

@@ -1,6 +1,5 @@
 namespace GarmeVo.Core.Ai;
 
-using System.CodeDom.Compiler;
 using System.Diagnostics;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -382,9 +381,9 @@ public sealed class OllamaProvider : IAiProvider {
 
         try {
             var psi = new ProcessStartInfo(exe) { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(exe)! };
+            // Launched, no wait. Disposing the Process handle releases it without stopping the
+            // launched app.
             using var p = Process.Start(psi);
-            // Disposing the Process handle releases it without stopping the launched app.
-            _ = p; // launched, no wait
         }
         catch {
             return new AiProviderStatus {
@@ -480,7 +479,7 @@ public sealed class OllamaProvider : IAiProvider {
 
         // The system message always comes first, before every conversation message.
         var messages = new List<object> { new { role = "system", content = request.SystemPrompt } };
-        messages.AddRange(request.Messages.Select(m => (object)new { role = m.Role, content = m.Content }));
+        messages.AddRange(request.Messages.Select(m => new { role = m.Role, content = m.Content }));
 
         var body = new { model, messages, stream = false, options = new { num_predict = request.MaxOutputTokens } };
         using var req = new HttpRequestMessage(HttpMethod.Post, baseUrl + "/api/chat") { Content = AiHttp.JsonBody(body) };

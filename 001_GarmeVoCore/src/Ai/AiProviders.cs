@@ -99,7 +99,7 @@ public static partial class AiRedactor
             // A very short secret would erase half the alphabet along with it; refuse it rather
             // than quietly shred the text.
             if (!string.IsNullOrWhiteSpace(secret) && secret.Length >= 6)
-                result = result.Replace(secret, Secret, System.StringComparison.Ordinal);
+                result = result.Replace(secret, Secret, StringComparison.Ordinal);
         }
         // Only the token patterns run here. E-mails, paths and long opaque runs stay, so the
         // quoted error keeps its wording.
@@ -136,9 +136,7 @@ public interface IAiProvider
     string Id { get; }
     string DisplayName { get; }
 
-    /// <summary>True when nothing leaves the machine — a daemon on loopback, or any configured
-    /// endpoint that resolves to a private address. The card tells the user which of the two
-    /// they are about to use.</summary>
+    /// <summary>True when nothing leaves the machine: the provider runs on this PC.</summary>
     bool IsLocal { get; }
 
     AiProviderInfo Describe();
@@ -147,9 +145,7 @@ public interface IAiProvider
     Task<AiProviderStatus> CheckAsync(AiProviderConfig config, CancellationToken ct);
 
     /// <summary>
-    /// One non-streaming reply. Non-streaming on purpose: the tools loop needs the whole
-    /// assistant turn — text, then tool calls — before it can do anything, and the chat surface
-    /// pseudo-streams a finished reply rather than tokens off a wire nobody reads.
+    /// One non-streaming reply: the whole assistant turn is returned at once.
     /// </summary>
     Task<AiReply> ChatAsync(AiRequest request, CancellationToken ct);
 }

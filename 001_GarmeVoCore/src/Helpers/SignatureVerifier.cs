@@ -121,7 +121,7 @@ public static class SignatureVerifier
 
         if (trustStatus == 0)
         {
-            var (subjectCn, publisher, thumbprint) = ExtractSignerCertificateInfo(thumbprintPath ?? filePath);
+            var (subjectCn, subject, thumbprint) = ExtractSignerCertificateInfo(thumbprintPath ?? filePath);
 
             string chosenPublisher = string.IsNullOrWhiteSpace(subjectCn)
                 ? companyName ?? "Trusted Publisher"
@@ -131,7 +131,7 @@ public static class SignatureVerifier
                 SignatureTrustState.Trusted,
                 "Trusted Signature",
                 chosenPublisher,
-                publisher,
+                subject,
                 thumbprint,
                 0,
                 "Authenticode integrity and certificate chain verified by Windows Trust Provider (verifies integrity & publisher identity, not absence of malware).");
@@ -154,26 +154,26 @@ public static class SignatureVerifier
         // Revocation that could not be checked counts as Unverifiable rather than Invalid.
         if (trustStatus == CERT_E_REVOCATION_FAILURE || trustStatus == CRYPT_E_NO_REVOCATION_CHECK)
         {
-            var (subjectCn, publisher, thumbprint) = ExtractSignerCertificateInfo(filePath);
+            var (subjectCn, subject, thumbprint) = ExtractSignerCertificateInfo(filePath);
 
             return new SignatureVerificationResult(
                 SignatureTrustState.Unverifiable,
                 "Unverifiable",
                 string.IsNullOrWhiteSpace(subjectCn) ? companyName ?? "Unverifiable Publisher" : subjectCn,
-                publisher,
+                subject,
                 thumbprint,
                 trustStatus,
                 $"Revocation status could not be checked online (0x{trustStatus:X8}).");
         }
 
         // Any other non-zero status means the signature exists but failed verification.
-        var (finalSubjectCn, finalPublisher, finalThumbprint) = ExtractSignerCertificateInfo(filePath);
+        var (finalSubjectCn, finalSubject, finalThumbprint) = ExtractSignerCertificateInfo(filePath);
 
         return new SignatureVerificationResult(
             SignatureTrustState.InvalidOrTampered,
             "Invalid / Untrusted",
             string.IsNullOrWhiteSpace(finalSubjectCn) ? companyName ?? "Invalid / Tampered Signature" : $"{finalSubjectCn} (Invalid)",
-            finalPublisher,
+            finalSubject,
             finalThumbprint,
             trustStatus,
             $"Windows Trust verification failed (0x{trustStatus:X8}): file may be tampered, expired, or signed by an untrusted root.");
@@ -316,7 +316,7 @@ public static class SignatureVerifier
         }
     }
 
-    private static (string Subject, string Publisher, string Thumbprint) ExtractSignerCertificateInfo(string filePath)
+    private static (string CommonName, string Subject, string Thumbprint) ExtractSignerCertificateInfo(string filePath)
     {
         IntPtr hCertStore = IntPtr.Zero;
         IntPtr hMsg = IntPtr.Zero;
