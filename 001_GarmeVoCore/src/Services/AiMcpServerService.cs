@@ -272,13 +272,13 @@ public sealed class AiMcpServerService : IDisposable
     {
         lock (_lock)
         {
-            var a = _config.Agents.FirstOrDefault(a => a.AgentId.Equals(agentId, StringComparison.OrdinalIgnoreCase));
-            if (a != null)
+            var agent = _config.Agents.FirstOrDefault(a => a.AgentId.Equals(agentId, StringComparison.OrdinalIgnoreCase));
+            if (agent != null)
             {
-                if (enabled.HasValue) a.Enabled = enabled.Value;
+                if (enabled.HasValue) agent.Enabled = enabled.Value;
                 // Replaces the scope list wholesale after sanitising. An empty or all-invalid list
                 // leaves the agent with no tools listed and every call refused.
-                if (permissions != null) a.Permissions = SanitizePermissions(permissions);
+                if (permissions != null) agent.Permissions = SanitizePermissions(permissions);
                 SaveConfigInternal();
             }
         }
@@ -563,7 +563,7 @@ public sealed class AiMcpServerService : IDisposable
                 return;
             }
 
-            // Stream-read request body // enforce 256 KB size cap
+            // Stream-read the request body, enforcing the 256 KB size cap.
             var (allowed, body) = await ReadBoundedBodyAsync(req.InputStream, MaxRequestBodyBytes, ct);
 
             // The body is read only after the token is accepted, so a client without a valid token
@@ -976,11 +976,11 @@ public sealed class AiMcpServerService : IDisposable
         if (taskId.Equals("auto_temp_cleanup", StringComparison.OrdinalIgnoreCase) && enabled == true)
         {
             bool approved = await RequestUserApprovalAsync(
-                agent, 
+                agent,
                 toolName: "garmevo_configure_automation_task",
                 title: "Enable Automatic Safe Temp File Cleanup",
                 impactSummary: "The AI agent wants to enable scheduled cleanup of green-tier temporary and GPU shader caches.",
-                targets: new List<string> { "auto_temp_cleanup" }, 
+                targets: new List<string> { "auto_temp_cleanup" },
                 ct: ct);
 
             if (!approved)
@@ -1005,7 +1005,7 @@ public sealed class AiMcpServerService : IDisposable
                 toolName: "garmevo_run_automation_task",
                 title: "Run Automatic Safe Temp File Cleanup",
                 impactSummary: "The AI agent requested to run the green-tier temp & GPU shader cleanup automation task now.",
-                targets: new List<string> { "user_temp", "shader_cache" }, 
+                targets: new List<string> { "user_temp", "shader_cache" },
                 ct: ct);
 
             if (!approved)
@@ -1046,7 +1046,7 @@ public sealed class AiMcpServerService : IDisposable
             toolName: "garmevo_request_disk_cleanup",
             title: $"Run Safe Disk Cleanup ({filtered.Count} categories)",
             impactSummary: "The AI agent requests permission to clean selected safe temporary/cache categories. Personal files, logins, and antivirus folders are strictly protected.",
-            targets: filtered, 
+            targets: filtered,
             ct: ct);
 
         if (!approved)
@@ -1082,7 +1082,7 @@ public sealed class AiMcpServerService : IDisposable
             toolName: "garmevo_request_app_updates",
             title: $"Install Verified App Updates ({eligible.Count} app(s))",
             impactSummary: "The AI agent requests permission to update the listed application(s) from Microsoft's verified WinGet catalog.",
-            targets: eligible, 
+            targets: eligible,
             ct: ct);
 
         if (!approved)
@@ -1108,7 +1108,7 @@ public sealed class AiMcpServerService : IDisposable
             toolName: "garmevo_request_registry_repair",
             title: $"Repair Verified Registry Issues ({issueIds.Count} item(s))",
             impactSummary: "The AI agent requests permission to repair verified broken registry paths. Telsavo automatically saves a reversible .reg backup before editing.",
-            targets: issueIds, 
+            targets: issueIds,
             ct: ct);
 
         if (!approved)
@@ -1129,7 +1129,7 @@ public sealed class AiMcpServerService : IDisposable
             toolName: "garmevo_request_create_restore_point",
             title: "Create Windows System Restore Point",
             impactSummary: "The AI agent requests permission to create a Windows System Restore Point named '" + desc + "'.",
-            targets: new List<string> { desc }, 
+            targets: new List<string> { desc },
             ct: ct);
 
         if (!approved)
@@ -1503,12 +1503,12 @@ public sealed class AiMcpServerService : IDisposable
         try
         {
             var json = JsonSerializer.Serialize(_config, JsonOptions);
-            byte[] bold = AuthService.ProtectDpapiCurrentUser(Encoding.UTF8.GetBytes(json));
-            
+            byte[] encrypted = AuthService.ProtectDpapiCurrentUser(Encoding.UTF8.GetBytes(json));
+
             // Written to a temporary file and then moved over the target, so an interrupted write
             // leaves the previous config in place.
             string tmp = _configPath + ".tmp";
-            File.WriteAllBytes(tmp, bold);
+            File.WriteAllBytes(tmp, encrypted);
             File.Move(tmp, _configPath, true);
             // Each save writes the whole config, usage counters included, so any save clears the
             // dirty flag and restarts the interval. A failed save leaves the flag set, so the next
@@ -1740,7 +1740,7 @@ public sealed class AiMcpServerService : IDisposable
         public string ProviderHint { get; set; } = "MCP Compatible";
         public bool Enabled { get; set; } = true;
         public List<string> Permissions { get; set; } = new();
-        
+
         // Salted hash of the Bearer token (the plain token is never stored)
         public string TokenSaltBase64 { get; set; } = string.Empty;
         public string TokenHashBase64 { get; set; } = string.Empty;
@@ -1748,7 +1748,7 @@ public sealed class AiMcpServerService : IDisposable
         /// Shown on the dashboard; it holds too few characters to authenticate.
         /// </summary>
         public string TokenPreview { get; set; } = string.Empty;
-        
+
         public DateTime CreatedUtc { get; set; }
         public DateTime? LastUsedUtc { get; set; }
         public int RequestCount { get; set; }

@@ -20,7 +20,7 @@ public sealed class AuthService
     private readonly string _sessionFile;
     private readonly AuthAttemptThrottle _throttle;
 
-    private AuthService.StoredAccountRecord? _activeAccount;
+    private StoredAccountRecord? _activeAccount;
     private bool _persistentLogin;
     private string? _avatarCachePath;
     private DateTime _avatarCacheStamp;
@@ -123,14 +123,14 @@ public sealed class AuthService
     }
 
     /// <summary>
-    /// The avatar cache fields are shared and unguarded here. Every caller shown holds _lock when
+    /// The avatar cache fields are shared and unguarded here. Every caller holds _lock when
     /// it calls this method.
     /// </summary>
     private string? LoadAvatarCached(string profileDir)
     {
         try
         {
-            string avatarPath = Path.Combine(profileDir, "avatar.png");
+            string avatarPath = Path.Combine(profileDir, AvatarService.AvatarFileName);
             var info = new FileInfo(avatarPath);
             if (!info.Exists)
             {
@@ -1403,7 +1403,7 @@ public sealed class AuthService
             // characters.
             chars[i] = alphabet[buffer[i] % alphabet.Length];
         }
-        
+
         // The format is "HRB-XXXX-XXXX-XXXX-XXXX", 23 characters in total.
         return $"HRB-{new string(chars, 0, 4)}-{new string(chars, 4, 4)}-{new string(chars, 8, 4)}-{new string(chars, 12, 4)}";
     }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -39,9 +38,7 @@ public sealed class AutomationService : IDisposable
     private volatile string? _activeTaskId;
     private volatile string? _activeTaskName;
 
-    /// <summary>
-    /// These volatile fields are read without the lock by the scheduler and the dashboard.
-    /// </summary>
+    // These volatile fields are read without the lock by the scheduler and the dashboard.
     public bool IsRunningTask => _activeTaskId != null;
     public string? ActiveTaskId => _activeTaskId;
     public string? ActiveTaskName => _activeTaskName;
@@ -320,46 +317,46 @@ public sealed class AutomationService : IDisposable
         AutomationHistoryEntry entry;
         try
         {
-                SafeEmit("automation.status", new { isRunning = true, taskId = task.Id, taskName = task.Name, trigger });
-                // If the token is already cancelled, Task.Run throws OperationCanceledException
-                // without starting the work, and the result is a Cancelled entry.
-                entry = await Task.Run(() => ExecuteTaskCoreAsync(task, trigger, ct), ct);
-            }
-            catch (OperationCanceledException)
+            SafeEmit("automation.status", new { isRunning = true, taskId = task.Id, taskName = task.Name, trigger });
+            // If the token is already cancelled, Task.Run throws OperationCanceledException
+            // without starting the work, and the result is a Cancelled entry.
+            entry = await Task.Run(() => ExecuteTaskCoreAsync(task, trigger, ct), ct);
+        }
+        catch (OperationCanceledException)
+        {
+            entry = new AutomationHistoryEntry
             {
-                entry = new AutomationHistoryEntry
-                {
-                    TaskId = task.Id,
-                    TaskName = task.Name,
-                    Trigger = trigger,
-                    Status = "Cancelled",
-                    Summary = "Task was safely cancelled before completion."
-                };
-            }
-            catch (Exception ex)
+                TaskId = task.Id,
+                TaskName = task.Name,
+                Trigger = trigger,
+                Status = "Cancelled",
+                Summary = "Task was safely cancelled before completion."
+            };
+        }
+        catch (Exception ex)
+        {
+            _log.LogError("Automation:" + task.Id, ex);
+            entry = new AutomationHistoryEntry
             {
-                _log.LogError("Automation:" + task.Id, ex);
-                entry = new AutomationHistoryEntry
-                {
-                    TaskId = task.Id,
-                    TaskName = task.Name,
-                    Trigger = trigger,
-                    Status = "Error",
-                    Summary = "Task encountered an error: " + ex.Message
-                };
-            }
-            finally
-            {
-                sw.Stop();
-                _activeTaskId = null;
-                _activeTaskName = null;
-                _activeRunCts?.Dispose();
-                _activeRunCts = null;
-                // The gate is released last. The next run assigns its own _activeRunCts after
-                // acquiring the gate, so releasing earlier would let this finally block null or
-                // dispose that new source.
-                _runGate.Release();
-            }
+                TaskId = task.Id,
+                TaskName = task.Name,
+                Trigger = trigger,
+                Status = "Error",
+                Summary = "Task encountered an error: " + ex.Message
+            };
+        }
+        finally
+        {
+            sw.Stop();
+            _activeTaskId = null;
+            _activeTaskName = null;
+            _activeRunCts?.Dispose();
+            _activeRunCts = null;
+            // The gate is released last. The next run assigns its own _activeRunCts after
+            // acquiring the gate, so releasing earlier would let this finally block null or
+            // dispose that new source.
+            _runGate.Release();
+        }
 
         // Duration and timestamp are taken after the finally block, so they cover the emit, the
         // work and the cleanup.
@@ -809,7 +806,7 @@ public sealed class AutomationService : IDisposable
         public uint dwTime;
     }
 
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    [DllImport("user32.dll")]
     private static extern bool GetLastInputInfo(ref LASTINPUTINFO plii);
 
     public static int GetUserIdleSeconds()

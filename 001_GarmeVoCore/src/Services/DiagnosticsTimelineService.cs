@@ -171,12 +171,12 @@ public sealed class DiagnosticsTimelineService
                     // stays 0, which matches no list, so the source name alone decides the
                     // category.
                     try { id = Convert.ToUInt32(obj["EventIdentifier"] ?? 0u) & 0xFFFF; } catch { }
-                    return (time, obj["SourceName"]?.ToString() ?? "Windows",
-                        obj["ProductName"]?.ToString(),
-                        obj["Message"]?.ToString()?.Trim() ?? string.Empty, id);
+                    return (Time: time, Source: obj["SourceName"]?.ToString() ?? "Windows",
+                        Product: obj["ProductName"]?.ToString(),
+                        Message: obj["Message"]?.ToString()?.Trim() ?? string.Empty, Id: id);
                 }, TimeSpan.FromSeconds(20), 5000))
             {
-                string? timeStr = row.Item1;
+                string? timeStr = row.Time;
                 DateTime time = !string.IsNullOrEmpty(timeStr)
                     ? ManagementDateTimeConverter.ToDateTime(timeStr)
                     : DateTime.MinValue;
@@ -184,10 +184,10 @@ public sealed class DiagnosticsTimelineService
                 // TimeGenerated become DateTime.MinValue and are always dropped here.
                 if (time < DateTime.Now.AddDays(-21)) continue;
 
-                string source = row.Item2;
-                string? prod = row.Item3;
-                string msg = row.Item4;
-                uint evId = row.Item5;
+                string source = row.Source;
+                string? prod = row.Product;
+                string msg = row.Message;
+                uint evId = row.Id;
 
                 bool isCrash = evId is 41 or 1000 or 1001 or 1026 or 6008
                     || source.Contains("Application Error", StringComparison.OrdinalIgnoreCase)

@@ -149,23 +149,23 @@ namespace GarmeVo.Core.Services
                 if (string.IsNullOrWhiteSpace(r.Path))
                     return (false, "Folder is not set.");
 
-                var treated = PathGuard.Normalize(r.Path);
-                if (PathGuard.IsDriveRoot(treated))
-                    return (false, treated + " is a drive root.");
+                var normalized = PathGuard.Normalize(r.Path);
+                if (PathGuard.IsDriveRoot(normalized))
+                    return (false, normalized + " is a drive root.");
 
-                if (PathGuard.IsProtectedSystemPath(treated))
-                    return (false, treated + " is a protected system location.");
+                if (PathGuard.IsProtectedSystemPath(normalized))
+                    return (false, normalized + " is a protected system location.");
 
                 if (!string.IsNullOrWhiteSpace(known.UserProfile))
                 {
                     // The profile root itself (or a folder above it) may never
                     // be the target.
-                    if (PathGuard.IsPathWithin(known.UserProfile, treated))
-                        return (false, treated + " is (or contains) your user profile.");
+                    if (PathGuard.IsPathWithin(known.UserProfile, normalized))
+                        return (false, normalized + " is (or contains) your user profile.");
                 }
 
-                if (checkReparsePoints && PathGuard.HasUnsafeReparsePoint(treated))
-                    return (false, treated + " is reached through a junction or symbolic link.");
+                if (checkReparsePoints && PathGuard.HasUnsafeReparsePoint(normalized))
+                    return (false, normalized + " is reached through a junction or symbolic link.");
 
                 return (true, "Allowed");
             }
@@ -729,7 +729,7 @@ namespace GarmeVo.Core.Services
                 {
                     var (info, files) = job.Run();
                     if (info is not null) completedBag.Add((job.Index, info, files));
-                    var done = System.Threading.Interlocked.Increment(ref doneCount);
+                    var done = Interlocked.Increment(ref doneCount);
                     // The percentage is the share of finished jobs. Example: the 3rd of 10
                     // finished jobs gives 30.
                     onProgress?.Invoke(new { phase = "cleanup", percentage = (int)Math.Round(done * 100.0 / jobs.Length), detail = $"Scanned {job.Label} ({done}/{jobs.Length})..." });
@@ -826,7 +826,7 @@ namespace GarmeVo.Core.Services
                     long binItems = 0, binBytes = 0;
                     var wasCancelled = false;
                     var warns = new List<string>();
-                    var lastEmit = System.Diagnostics.Stopwatch.StartNew();
+                    var lastEmit = Stopwatch.StartNew();
 
                     // One throttled emitter shared by the Recycle Bin and file-category
                     // steps so the progress never appears frozen. The payload carries the
@@ -908,17 +908,17 @@ namespace GarmeVo.Core.Services
                             // Re-validate each installer just before sending the
                             // batch to the Recycle Bin.
                             var verified = files
-                                .Where(f => { try { long s; return IsSafeToDeleteNow(f, plan, dirCache, now, out s); } catch { return false; } })
+                                .Where(f => { try { return IsSafeToDeleteNow(f, plan, dirCache, now, out _); } catch { return false; } })
                                 .ToList();
                             // The batch is one call, so cancellation is not observed inside it.
                             // Cancelling waits for it to finish.
-                            var (movedInstallerFiles, movedInstallerBytes, embeddedWarnings) = RecycleBinService.DeleteBatchToRecycleBin(verified, true);
+                            var (movedInstallerFiles, movedInstallerBytes, recycleWarnings) = RecycleBinService.DeleteBatchToRecycleBin(verified, true);
                             recycledCount += movedInstallerFiles;
                             recycledBytes += movedInstallerBytes;
                             // The whole category counts as processed, including installers that
                             // failed re-validation, so progress still reaches the planned total.
                             processed += files.Count;
-                            warns.AddRange(embeddedWarnings);
+                            warns.AddRange(recycleWarnings);
                             Emit(catName, $"Moved {movedInstallerFiles} old installer(s) to the Recycle Bin.", force: true);
                             continue;
                         }
@@ -1009,8 +1009,7 @@ namespace GarmeVo.Core.Services
 
         public async Task<WinSxSReport> AnalyzeWinSxSAsync()
         {
-            var elevated = ElevationHelper.IsAdministrator();
-            if (!elevated)
+            if (!ElevationHelper.IsAdministrator())
             {
                 // Route the WinSxS/DISM analysis through the Elevated Helper.
                 var helper = await ElevatedHelperClient.InvokeAsync(new ElevatedHelperRequest { Action = "analyze_winsxs" }, TimeSpan.FromMinutes(3));
@@ -1089,8 +1088,7 @@ namespace GarmeVo.Core.Services
 
         public async Task<SafetyActionResult> RunSafeWinSxSCleanupAsync()
         {
-            var elevated = ElevationHelper.IsAdministrator();
-            if (!elevated)
+            if (!ElevationHelper.IsAdministrator())
             {
                 // Route `dism /StartComponentCleanup` through the Elevated Helper.
                 var helper = await ElevatedHelperClient.InvokeAsync(new ElevatedHelperRequest { Action = "clean_winsxs" }, TimeSpan.FromMinutes(6));

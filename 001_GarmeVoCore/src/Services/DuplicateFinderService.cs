@@ -86,7 +86,7 @@ public sealed class DuplicateFinderService(ActionLogService log, ISafetyPolicyPr
                 throw new DirectoryNotFoundException("Selected folder does not exist.");
             }
 
-            // SAFETY GUARD C#: Never scan Windows system or Program Files directories
+            // SAFETY GUARD: Never scan Windows system or Program Files directories
             if (!PathGuard.IsSafeForDuplicateScan(rootFolder))
             {
                 throw new InvalidOperationException("For Windows safety, scanning C:\\Windows, Program Files, or system folders for duplicates is blocked.");
@@ -241,7 +241,7 @@ public sealed class DuplicateFinderService(ActionLogService log, ISafetyPolicyPr
     }
 
     /// <summary>
-    /// Stage 2/3 Pipeline: Exact SHA-256 Match.
+    /// Three-stage pipeline: Exact SHA-256 Match.
     /// 1) Filter by identical byte size. 2) Hash first 4KB + last 4KB. 3) Full stream SHA-256 for matches.
     /// </summary>
     private static List<DuplicateGroupInfo> RunExactThreeStageSha256(List<FileInfo> indexedFiles, Action<object>? onProgress, CancellationToken ct)
@@ -268,7 +268,7 @@ public sealed class DuplicateFinderService(ActionLogService log, ISafetyPolicyPr
         var partialGroups = new System.Collections.Concurrent.ConcurrentDictionary<string, System.Collections.Concurrent.ConcurrentBag<FileInfo>>(StringComparer.Ordinal);
         // At most 4 files are read at once. Cancellation surfaces as OperationCanceledException
         // from ForEach.
-        System.Threading.Tasks.Parallel.ForEach(partialCandidates, new System.Threading.Tasks.ParallelOptions { MaxDegreeOfParallelism = 4, CancellationToken = ct }, fi =>
+        Parallel.ForEach(partialCandidates, new ParallelOptions { MaxDegreeOfParallelism = 4, CancellationToken = ct }, fi =>
         {
             string? ph = ComputePartialHash(fi.FullName, fi.Length);
             // Unreadable files drop out silently and never reach later stages.
@@ -285,13 +285,13 @@ public sealed class DuplicateFinderService(ActionLogService log, ISafetyPolicyPr
 
         var fullGroups = new System.Collections.Concurrent.ConcurrentDictionary<string, System.Collections.Concurrent.ConcurrentBag<FileInfo>>(StringComparer.Ordinal);
         int hashedCount = 0;
-        System.Threading.Tasks.Parallel.ForEach(fullCandidates, new System.Threading.Tasks.ParallelOptions { MaxDegreeOfParallelism = 4, CancellationToken = ct }, fi =>
+        Parallel.ForEach(fullCandidates, new ParallelOptions { MaxDegreeOfParallelism = 4, CancellationToken = ct }, fi =>
         {
             string? sha = ComputeFullSha256(fi.FullName);
             if (sha == null) return;
             fullGroups.GetOrAdd(sha, _ => new()).Add(fi);
 
-            int current = System.Threading.Interlocked.Increment(ref hashedCount);
+            int current = Interlocked.Increment(ref hashedCount);
             if (fullCandidates.Count > 0 && (current % 10 == 0 || current == fullCandidates.Count))
             {
                 // Progress spans 70..98. Example: 50 of 200 verified gives 70 + 7 = 77.
@@ -373,7 +373,7 @@ public sealed class DuplicateFinderService(ActionLogService log, ISafetyPolicyPr
         var fingerprinted = new System.Collections.Concurrent.ConcurrentBag<(FileInfo Fi, ulong Hash, int W, int H)>();
         int processed = 0;
 
-        System.Threading.Tasks.Parallel.ForEach(targets, new System.Threading.Tasks.ParallelOptions { MaxDegreeOfParallelism = 4, CancellationToken = ct }, fi =>
+        Parallel.ForEach(targets, new ParallelOptions { MaxDegreeOfParallelism = 4, CancellationToken = ct }, fi =>
         {
             // Undecodable images return null: they advance progress but are never clustered.
             var hash = ComputeImageDHash(fi.FullName);
@@ -381,7 +381,7 @@ public sealed class DuplicateFinderService(ActionLogService log, ISafetyPolicyPr
             {
                 fingerprinted.Add((fi, hash.Value.Hash, hash.Value.Width, hash.Value.Height));
             }
-            var p = System.Threading.Interlocked.Increment(ref processed);
+            var p = Interlocked.Increment(ref processed);
             if (targets.Count > 0 && (p % 25 == 0 || p == targets.Count))
             {
                 // Progress spans 35..80. Example: 1500 of 6000 gives 35 + 11 = 46.
@@ -408,7 +408,7 @@ public sealed class DuplicateFinderService(ActionLogService log, ISafetyPolicyPr
             var current = fingerprintedList[i];
             var cluster = new List<(FileInfo Fi, int W, int H, int Similarity)> { ( current.Fi, current.W, current.H, 100 ) };
 
-            int maxDist = 0;
+            int minSimilarity = 0;
 
             // Greedy pairwise pass: up to 6000 × 5999 / 2 ≈ 18M popcount comparisons.
             for (int j = i + 1; j < fingerprintedList.Count; j++)
@@ -422,7 +422,7 @@ public sealed class DuplicateFinderService(ActionLogService log, ISafetyPolicyPr
                     // Similarity is the share of matching bits. Example: dist 5 gives (59 × 100 /
                     // 64) = 92.19, which rounds to 92.
                     int sim = (int)Math.Round((64 - dist) * 100.0 / 64.0);
-                    if (sim < maxDist || maxDist == 0) maxDist = sim; // track minimum similarity in cluster
+                    if (sim < minSimilarity || minSimilarity == 0) minSimilarity = sim; // track minimum similarity in cluster
                     cluster.Add((candidate.Fi, candidate.W, candidate.H, sim));
                 }
             }
@@ -438,10 +438,10 @@ public sealed class DuplicateFinderService(ActionLogService log, ISafetyPolicyPr
                 {
                     GroupId = $"sim_{gid++}",
                     DetectionMethod = "similar_images",
-                    MatchLabel = maxDist == 100 ? "Visually Identical Images (100%)" : $"Visually Similar Images (~{maxDist}%+)",
+                    MatchLabel = minSimilarity == 100 ? "Visually Identical Images (100%)" : $"Visually Similar Images (~{minSimilarity}%+)",
                     Sha256Short = $"dHash:{current.Hash:X16}",
                     FileCategory = "Image",
-                    SimilarityPercent = maxDist,
+                    SimilarityPercent = minSimilarity,
                     FileSizeBytes = entries.Max(e => e.SizeBytes),
                     Files = entries
                 });
@@ -482,10 +482,9 @@ public sealed class DuplicateFinderService(ActionLogService log, ISafetyPolicyPr
                 {
                     System.Drawing.Color p1 = tiny.GetPixel(x, y);
                     System.Drawing.Color p2 = tiny.GetPixel(x + 1, y);
-                    // Grayscale conversion
+                    // Grayscale conversion: integer luma with weights 299/587/114 per mille. Pure
+                    // white (255,255,255) gives 255.
                     int i1 = (p1.R * 299 + p1.G * 587 + p1.B * 114) / 1000;
-                    // Integer luma with weights 299/587/114 per mille. Pure white (255,255,255)
-                    // gives 255.
                     int i2 = (p2.R * 299 + p2.G * 587 + p2.B * 114) / 1000;
                     // A bit is set when the left pixel is brighter. Bits fill row by row, with bit
                     // 0 being the top-left pair.
@@ -724,7 +723,7 @@ public sealed class DuplicateFinderService(ActionLogService log, ISafetyPolicyPr
             }
         }
 
-        // LAST COPY GUARANTEE LOCK C#
+        // LAST COPY GUARANTEE LOCK
         var blockedLastCopies = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var kv in groupRequestedPaths)
         {
@@ -737,7 +736,7 @@ public sealed class DuplicateFinderService(ActionLogService log, ISafetyPolicyPr
                 // earlier (changed on disk or refused by the guard) still count as kept copies.
                 // Example: a group of 3 with all 3 selected, one of which changed after the scan,
                 // leaves 2 requested and 1 remaining, so the removal goes ahead.
-                int remainingOnDisk = currentMembers.Where(File.Exists).ToList().Count(m => !reqFiles.Contains(m, StringComparer.OrdinalIgnoreCase));
+                int remainingOnDisk = currentMembers.Where(File.Exists).Count(m => !reqFiles.Contains(m, StringComparer.OrdinalIgnoreCase));
 
                 // The whole group's request is withheld rather than picking one file to keep, so
                 // the user decides which copy stays.
@@ -765,12 +764,12 @@ public sealed class DuplicateFinderService(ActionLogService log, ISafetyPolicyPr
                 // At most 150 paths go to each Recycle Bin call.
                 for (int i = 0; i < existingPaths.Count; i += 150)
                 {
-                    var (r, l, w) = RecycleBinService.DeleteBatchToRecycleBin(
+                    var (movedCount, movedBytes, batchWarnings) = RecycleBinService.DeleteBatchToRecycleBin(
                         existingPaths.Skip(i).Take(150).Select(x => x.Path).ToList(), true);
-                    removed += r;
-                    reclaimed += l;
-                    if (w.Count > 0)
-                        warnings.AddRange(w);
+                    removed += movedCount;
+                    reclaimed += movedBytes;
+                    if (batchWarnings.Count > 0)
+                        warnings.AddRange(batchWarnings);
                 }
             });
 

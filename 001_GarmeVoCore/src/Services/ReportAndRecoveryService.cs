@@ -8,7 +8,7 @@ using GarmeVo.Core.Safety;
 namespace GarmeVo.Core.Services;
 
 /// <summary>
-/// v2.4.3: Telsavo Report & Recovery Hub Module.
+/// Telsavo Report & Recovery Hub Module.
 /// Features:
 /// 1. Offline Health Report Exporter: Generates self-contained HTML System Health Reports.
 /// 2. Backup & Restore Manager: Discovers and lists local registry .reg backups, app path backups, and driver export folders.
@@ -62,7 +62,7 @@ public sealed class ReportAndRecoveryService
     }
 
     /// <summary>
-    /// Every text value from the snapshot goes through uq before it is inserted. Only numbers and
+    /// Every text value from the snapshot goes through HtmlEncode before it is inserted. Only numbers and
     /// Fmt output are inserted raw. Any new text field must be encoded the same way.
     /// </summary>
     public static string BuildSelfContainedHtmlReport(SystemHealthSnapshot snap)
@@ -82,27 +82,27 @@ public sealed class ReportAndRecoveryService
 
         var sb = new StringBuilder();
         sb.AppendLine("<!DOCTYPE html><html lang='en'><head><meta charset='UTF-8'>");
-        sb.AppendLine($"<title>Telsavo System Health Report — {uq(snap.MachineName)}</title>");
+        sb.AppendLine($"<title>Telsavo System Health Report — {HtmlEncode(snap.MachineName)}</title>");
         sb.AppendLine("<style>body{font-family:'Segoe UI',sans-serif;background:#F5F8FC;color:#14213D;max-width:960px;margin:28px auto;padding:0 20px;line-height:1.5}");
         sb.AppendLine(".card{background:#fff;border:1px solid #E2EAF3;border-radius:14px;padding:18px 22px;margin-bottom:18px}");
         sb.AppendLine("h1{margin:0 0 4px}h2{margin:0 0 12px;font-size:17px}.muted{color:#5B6B82;font-size:13px}");
         sb.AppendLine("table{width:100%;border-collapse:collapse;font-size:13.5px}th,td{text-align:left;padding:8px 10px;border-bottom:1px solid #E2EAF3}");
         sb.AppendLine(".badge{display:inline-block;padding:2px 9px;border-radius:999px;font-size:12px;font-weight:700}");
-        // These class names must match the Severity enum names, because each badge's class is
+        // These class names must match the SeverityTier enum names, because each badge's class is
         // Severity.ToString(). Any other value gets no badge colour.
         sb.AppendLine(".Healthy{background:#ECFDF5;color:#059669}.OptionalSuggestion{background:#F0F9FF;color:#0284C7}.PotentialIssue{background:#FFFBEB;color:#D97706}.VerifiedProblem{background:#FEF2F2;color:#DC2626}");
         sb.AppendLine("</style></head><body>");
 
         // Header
-        sb.AppendLine($"<div class='card'><h1>⚓ Telsavo — System Health Report</h1><div class='muted'>Generated locally on {uq(snap.CapturedAtUtc.ToLocalTime().ToString("f"))} • Machine: {uq(snap.MachineName)} • Zero telemetry transmitted</div>");
-        sb.AppendLine($"<p><strong>Health Score: {snap.OverallScore}/100</strong> — {uq(snap.HeadlineMessage)}</p>");
-        sb.AppendLine($"<p class='muted'>{uq(snap.OsCaption)} (Build {uq(snap.OsVersion)}) • CPU: {uq(snap.CpuName)} ({snap.CpuCores} cores) • RAM: {Fmt(snap.UsedRamBytes)} / {Fmt(snap.TotalRamBytes)} ({snap.RamUsagePercent}%)</p></div>");
+        sb.AppendLine($"<div class='card'><h1>⚓ Telsavo — System Health Report</h1><div class='muted'>Generated locally on {HtmlEncode(snap.CapturedAtUtc.ToLocalTime().ToString("f"))} • Machine: {HtmlEncode(snap.MachineName)} • Zero telemetry transmitted</div>");
+        sb.AppendLine($"<p><strong>Health Score: {snap.OverallScore}/100</strong> — {HtmlEncode(snap.HeadlineMessage)}</p>");
+        sb.AppendLine($"<p class='muted'>{HtmlEncode(snap.OsCaption)} (Build {HtmlEncode(snap.OsVersion)}) • CPU: {HtmlEncode(snap.CpuName)} ({snap.CpuCores} cores) • RAM: {Fmt(snap.UsedRamBytes)} / {Fmt(snap.TotalRamBytes)} ({snap.RamUsagePercent}%)</p></div>");
 
         // Findings
         sb.AppendLine("<div class='card'><h2>Honest Checkup Findings</h2><table><thead><tr><th>Severity</th><th>Module</th><th>Finding</th><th>Recommendation</th></tr></thead><tbody>");
         foreach (var f in snap.Findings)
         {
-            sb.AppendLine($"<tr><td><span class='badge {uq(f.Severity.ToString())}'>{uq(f.Severity.ToString())}</span></td><td>{uq(f.Module)}</td><td><strong>{uq(f.Title)}</strong><div class='muted'>{uq(f.Explanation)}</div></td><td>{uq(f.Recommendation)}</td></tr>");
+            sb.AppendLine($"<tr><td><span class='badge {HtmlEncode(f.Severity.ToString())}'>{HtmlEncode(f.Severity.ToString())}</span></td><td>{HtmlEncode(f.Module)}</td><td><strong>{HtmlEncode(f.Title)}</strong><div class='muted'>{HtmlEncode(f.Explanation)}</div></td><td>{HtmlEncode(f.Recommendation)}</td></tr>");
         }
         sb.AppendLine("</tbody></table></div>");
 
@@ -110,12 +110,12 @@ public sealed class ReportAndRecoveryService
         sb.AppendLine("<div class='card'><h2>Storage &amp; Physical Disk SMART Health</h2><table><thead><tr><th>Disk / Volume</th><th>Details</th><th>Health</th></tr></thead><tbody>");
         foreach (var v in snap.Volumes)
         {
-            sb.AppendLine($"<tr><td><strong>{uq(v.Name)} ({uq(v.Label)})</strong></td><td>{Fmt(v.FreeBytes)} free of {Fmt(v.TotalBytes)} ({v.UsedPercent}% used • {uq(v.DriveFormat)})</td><td><span class='badge {uq(v.Severity.ToString())}'>{uq(v.Severity.ToString())}</span></td></tr>");
+            sb.AppendLine($"<tr><td><strong>{HtmlEncode(v.Name)} ({HtmlEncode(v.Label)})</strong></td><td>{Fmt(v.FreeBytes)} free of {Fmt(v.TotalBytes)} ({v.UsedPercent}% used • {HtmlEncode(v.DriveFormat)})</td><td><span class='badge {HtmlEncode(v.Severity.ToString())}'>{HtmlEncode(v.Severity.ToString())}</span></td></tr>");
         }
         foreach (var pd in snap.PhysicalDisks)
         {
             // The badge colour comes from Severity, but the badge text shows HealthStatus.
-            sb.AppendLine($"<tr><td><strong>{uq(pd.Model)}</strong></td><td>{uq(pd.MediaType)} • {uq(pd.BusType)} • {Fmt(pd.SizeBytes)} • {uq(pd.PlainEnglishSummary)}</td><td><span class='badge {uq(pd.Severity.ToString())}'>{uq(pd.HealthStatus)}</span></td></tr>");
+            sb.AppendLine($"<tr><td><strong>{HtmlEncode(pd.Model)}</strong></td><td>{HtmlEncode(pd.MediaType)} • {HtmlEncode(pd.BusType)} • {Fmt(pd.SizeBytes)} • {HtmlEncode(pd.PlainEnglishSummary)}</td><td><span class='badge {HtmlEncode(pd.Severity.ToString())}'>{HtmlEncode(pd.HealthStatus)}</span></td></tr>");
         }
         sb.AppendLine("</tbody></table></div>");
 
@@ -123,7 +123,7 @@ public sealed class ReportAndRecoveryService
         if (snap.Battery.HasBattery)
         {
             // A missing charge prints as "?" and a missing cycle count prints as "N/A".
-            sb.AppendLine($"<div class='card'><h2>Battery Health</h2><p>{uq(snap.Battery.PlainEnglishSummary)} (Charge: {snap.Battery.ChargePercent?.ToString() ?? "?"}%, Cycles: {snap.Battery.CycleCount?.ToString() ?? "N/A"})</p></div>");
+            sb.AppendLine($"<div class='card'><h2>Battery Health</h2><p>{HtmlEncode(snap.Battery.PlainEnglishSummary)} (Charge: {snap.Battery.ChargePercent?.ToString() ?? "?"}%, Cycles: {snap.Battery.CycleCount?.ToString() ?? "N/A"})</p></div>");
         }
 
         sb.AppendLine("<p class='muted' style='text-align:center'>Report generated locally by Telsavo (Windows PC Maintenance &amp; Diagnostics).</p></body></html>");
@@ -217,5 +217,5 @@ public sealed class ReportAndRecoveryService
     /// Null becomes empty. HtmlEncode also encodes quotes, so the result can go into the
     /// single-quoted class attributes as well as element text.
     /// </summary>
-    internal static string uq(string? s) => WebUtility.HtmlEncode(s ?? string.Empty);
+    internal static string HtmlEncode(string? s) => WebUtility.HtmlEncode(s ?? string.Empty);
 }

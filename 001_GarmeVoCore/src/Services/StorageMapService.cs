@@ -177,7 +177,7 @@ public sealed class StorageMapService
         }, ct);
     }
 
-    private static (long size, int files) WalkSubtree(string root, int maxFiles, PriorityQueue<LargeFileInfo, long> largestFiles, CancellationToken ct)
+    private static (long size, int fileCount) WalkSubtree(string root, int maxFiles, PriorityQueue<LargeFileInfo, long> largestFiles, CancellationToken ct)
     {
         long size = 0;
         int count = 0;

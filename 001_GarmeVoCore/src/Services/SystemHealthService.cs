@@ -293,9 +293,8 @@ public sealed class SystemHealthService
 
     private static bool? ReadDefenderRealTime()
     {
-        var states = WmiQuery.Select(@"\\.\root\Microsoft\Windows\Defender", "SELECT RealTimeProtectionEnabled FROM MSFT_MpComputerStatus",
-            o => o["RealTimeProtectionEnabled"] as bool?, maxItems: 1);
-        return states.FirstOrDefault();
+        return WmiQuery.Select(@"\\.\root\Microsoft\Windows\Defender", "SELECT RealTimeProtectionEnabled FROM MSFT_MpComputerStatus",
+            o => o["RealTimeProtectionEnabled"] as bool?, maxItems: 1).FirstOrDefault();
     }
 
     private static List<FindingItem> BuildFindings(SystemHealthSnapshot snap, bool? defenderOn, bool restoreRead)
