@@ -1,20 +1,17 @@
 using System.Text.Json.Serialization;
-using GarmeVo.Core.Licensing;
 
 namespace GarmeVo.Core.Models;
 
 /// <summary>
 /// Tiered severity contract for scan findings. <see cref="VerifiedProblem"/> is reserved for
 /// deterministic, evidence-backed defects (bad SMART, failing device/service, proven thermal
-/// throttling) — never inferred from heuristics alone.
+/// throttling) — never inferred from heuristics alone. Serialised by name through
+/// JsonStringEnumConverter, so renaming a member changes the JSON. Members run from least to most
+/// severe.
 /// </summary>
 [JsonConverter(typeof(JsonStringEnumConverter))]
 public enum SeverityTier
 {
-    /// <summary>
-    /// Serialised by name through JsonStringEnumConverter, so renaming a member changes the JSON.
-    /// Members run from least to most severe.
-    /// </summary>
     Healthy,
     OptionalSuggestion,
     PotentialIssue,

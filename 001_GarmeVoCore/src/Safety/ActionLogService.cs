@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -17,8 +16,8 @@ public sealed class ActionLogService
     private const int MaxHistoryEntries = 500;
 
     /// <summary>
-    /// Optional <c>--telsavoDataDir &lt;path&gt;</c> launch argument. The elevated helper
-    /// receives its data directory from its PARENT process on the command line instead of
+    /// Optional <c>telsavoDataDir</c> request parameter. The elevated helper receives its data
+    /// directory from its PARENT process in the request instead of
     /// recomputing it from <c>Environment.SpecialFolder.LocalApplicationData</c>: the computed
     /// folder lives under the USER's profile, but the broker service process may run under a
     /// different account (e.g. LocalSystem), where that shell folder resolves to a different
@@ -442,7 +441,7 @@ public sealed class ActionLogService
 
     /// <summary>
     /// Validates, for the ELEVATED helper, the data directory handed over by its non-elevated
-    /// parent so a forged <c>--telsavoDataDir</c> cannot redirect the evidence allow-list or the
+    /// parent so a forged <c>telsavoDataDir</c> cannot redirect the evidence allow-list or the
     /// durable action history under the administrator's token (CWE-250).
     ///
     /// The elevated branch accepts only:
@@ -519,7 +518,7 @@ public sealed class ActionLogService
 
         // Which isolation ancestor (if any) the directory sits under, and the exact ancestor
         // whose links the reparse walk must not step across. The structure must be a
-        // profile's <c>AppData\Local</c> or the machine's <c>ProgramData</c>.
+        // profile's AppData\Local or the machine's ProgramData.
         string? isolationRoot = null;
         var rel = Path.GetRelativePath(profilesRoot, full);
         // GetRelativePath returns an absolute path when the roots are on different drives, a ".."

@@ -1,8 +1,3 @@
-using System.Collections.Concurrent;
-using System.IO.Pipes;
-using System.Security.Principal;
-using System.Text.Json;
-
 namespace GarmeVo.Core.Safety;
 
 /// <summary>
@@ -44,13 +39,11 @@ public sealed class ElevatedHelperResponse
 /// <summary>
 /// The public allowlist of elevated actions. The single-instance broker refuses anything
 /// not listed here — there is no path from the unelevated WPF process to an elevated file
-/// operation other than a validated, product-owned target on this list.
+/// operation other than a validated, product-owned target on this list. These string values are
+/// what travels on the pipe, so both sides must use the same spellings.
 /// </summary>
 public static class ElevatedActions
 {
-    /// <summary>
-    /// These string values are what travels on the pipe, so both sides must use the same spellings.
-    /// </summary>
     public const string CreateRestorePoint = "create_restore_point";
     public const string CleanWindowsTemp = "clean_windows_temp";
     public const string AnalyzeWinSxS = "analyze_winsxs";

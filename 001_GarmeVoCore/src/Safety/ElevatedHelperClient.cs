@@ -7,7 +7,6 @@ using System.Security.Principal;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Threading;
-using Process = System.Diagnostics.Process;
 
 namespace GarmeVo.Core.Safety;
 
@@ -103,7 +102,7 @@ public static class ElevatedHelperClient
         }
 
         // Auto-inject active data directory if not supplied
-        if (!request.Parameters.ContainsKey("telsavoDataDir"))
+        if (!request.Parameters.ContainsKey(ActionLogService.ElevatedDataDirParameter))
         {
             // Any failure while resolving the data directory is swallowed, and the request goes
             // out without telsavoDataDir. A value the caller supplied is never overwritten.
@@ -113,7 +112,7 @@ public static class ElevatedHelperClient
                 var activeData = DataMigrationService.ResolveActiveDataDirectory(localApp);
                 if (!string.IsNullOrWhiteSpace(activeData) && Directory.Exists(activeData))
                 {
-                    request.Parameters["telsavoDataDir"] = activeData;
+                    request.Parameters[ActionLogService.ElevatedDataDirParameter] = activeData;
                 }
             }
             catch { }
@@ -140,7 +139,7 @@ public static class ElevatedHelperClient
             {
                 var helperSig = GarmeVo.Core.Helpers.SignatureVerifier.VerifyAuthenticode(helperPath, allowOnlineRevocation: false);
                 // Both files must be signed by the same certificate, and the helper must verify as
-                // Valid, or as Unverifiable when the host's revocation status is unknown too.
+                // Trusted, or as Unverifiable when the host's revocation status is unknown too.
                 // Thumbprints are compared case-insensitively because hex casing can differ.
                 if ((helperSig.State != GarmeVo.Core.Helpers.SignatureTrustState.Trusted &&
                      !(helperSig.State == GarmeVo.Core.Helpers.SignatureTrustState.Unverifiable && mainSig.State == helperSig.State)) ||
@@ -237,8 +236,7 @@ public static class ElevatedHelperClient
             var opTimeout = timeout ?? TimeSpan.FromMinutes(4);
             execCts.CancelAfter(opTimeout);
 
-            // 524288 bytes = 512 × 1024.
-            var respBytes = await ReadFramedAsync(pipe, 524288, execCts.Token); // Up to 512KB
+            var respBytes = await ReadFramedAsync(pipe, 512 * 1024, execCts.Token); // Up to 512 KB
             var respJson = System.Text.Encoding.UTF8.GetString(respBytes);
 
             var response = JsonSerializer.Deserialize<ElevatedHelperResponse>(respJson, JsonOpts);

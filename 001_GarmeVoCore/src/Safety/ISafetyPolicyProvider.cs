@@ -22,20 +22,20 @@ public interface ISafetyPolicyProvider
     /// </summary>
     IReadOnlyList<string> GetDuplicateExcludedFolders();
 
-    /// <summary>Always false by architectural decision (Phase 5) — only structured trusted-vendor
+    /// <summary>Always false by architectural decision — only structured trusted-vendor
     /// silent handlers, never a raw WUA <c>dpinst.exe</c> invocation, may run elevated.</summary>
     bool AllowDirectWuaDriverInstall { get; }
 
-    /// <summary>Always false by architectural decision (Phase 6) — Driver Store deletion is
+    /// <summary>Always false by architectural decision — Driver Store deletion is
     /// expressly guarded; DISM remains the only documented OEM-package cleanup path.</summary>
     bool AllowDriverStoreDeletion { get; }
 
-    /// <summary>Always false by architectural decision (Phase 6) — general permanent deletion of
+    /// <summary>Always false by architectural decision — general permanent deletion of
     /// shared system files (e.g. System32\DriverStore) is forbidden; unattended automated cleanup
     /// must never perform permanent file deletion outside a manifest-verified quarantine.</summary>
     bool AllowUnattendedAutomatedDeletion { get; }
 
-    /// <summary>Always false by architectural decision (Phase 6) — destructive retention (wbadmin)
+    /// <summary>Always false by architectural decision — destructive retention (wbadmin)
     /// / general permanent deletion is forbidden; the manifest-verified backup quarantine is the
     /// ONLY permissible non-temp destructive path.</summary>
     bool AllowGeneralPermanentDeletion { get; }

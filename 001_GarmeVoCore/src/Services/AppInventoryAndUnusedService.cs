@@ -79,8 +79,8 @@ public sealed class AppInventoryAndUnusedService
                 // collide: each carries its hive and bitness, and subkey names are unique within
                 // one key.
                 _verifiedUninstallers = rawEntries
-                    .Where(e => !string.IsNullOrWhiteSpace(e.Rest.Item1))
-                    .ToDictionary(e => e.Item1, e => (e.Item2, e.Rest.Item1), StringComparer.OrdinalIgnoreCase);
+                    .Where(e => !string.IsNullOrWhiteSpace(e.UninstallString))
+                    .ToDictionary(e => e.Id, e => (e.Name, e.UninstallString), StringComparer.OrdinalIgnoreCase);
             }
 
             onProgress?.Invoke(new { Stage = "apps", Percent = 60, Detail = $"Measuring storage & correlating launch history for {rawEntries.Count} apps..." });
@@ -89,11 +89,8 @@ public sealed class AppInventoryAndUnusedService
             // by the sort at the end.
             Parallel.ForEach(rawEntries, new ParallelOptions { MaxDegreeOfParallelism = 4 }, entry =>
             {
-                // An 11-element tuple keeps its last four fields in Rest: Rest.Item1 is
-                // UninstallString, Rest.Item2 HelpLink, Rest.Item3 SizeBytes and Rest.Item4
-                // SizeSource. Item1 is Id and Item2 is Name.
-                var size = entry.Rest.Item3;
-                var sizeSrc = entry.Rest.Item4;
+                var size = entry.SizeBytes;
+                var sizeSrc = entry.SizeSource;
 
                 // 1. Measure Folder Bounded (Fallback when Uninstall registry value is missing)
                 if (measureInstallFolders && size == 0 && IsSafeDedicatedAppFolder(entry.InstallLocation) && Directory.Exists(entry.InstallLocation))
@@ -124,8 +121,8 @@ public sealed class AppInventoryAndUnusedService
                     InstallLocation = entry.InstallLocation,
                     SizeBytes = size,
                     SizeSource = sizeSrc,
-                    UninstallString = entry.Rest.Item1,
-                    HelpLink = entry.Rest.Item2,
+                    UninstallString = entry.UninstallString,
+                    HelpLink = entry.HelpLink,
                     LastUsedUtc = lastUsed,
                     LastUsedConfidence = confidence,
                     LastUsedSource = source,
@@ -180,8 +177,7 @@ public sealed class AppInventoryAndUnusedService
                             using var sub = root.OpenSubKey(subName);
                             if (sub is null) continue;
 
-                            var nameObj = sub.GetValue("DisplayName");
-                            var name = nameObj?.ToString()?.Trim();
+                            var name = sub.GetValue("DisplayName")?.ToString()?.Trim();
                             if (string.IsNullOrWhiteSpace(name)) continue;
 
                             // Filtering system components and updates
@@ -226,9 +222,9 @@ public sealed class AppInventoryAndUnusedService
                                 // shared root. An icon in a shared folder such as C:\Windows\System32
                                 // then leaves the location empty.
                                 var exeFromIcon = SignatureVerifier.ExtractExecutablePath(icon.Split(',')[0]);
-                                if (System.IO.File.Exists(exeFromIcon))
+                                if (File.Exists(exeFromIcon))
                                 {
-                                    var parentDir = System.IO.Path.GetDirectoryName(exeFromIcon);
+                                    var parentDir = Path.GetDirectoryName(exeFromIcon);
                                     if (IsSafeDedicatedAppFolder(parentDir))
                                     {
                                         loc = parentDir;
@@ -266,8 +262,8 @@ public sealed class AppInventoryAndUnusedService
         lock (_scanLock)
         {
             _verifiedUninstallers = rawEntries
-                .Where(e => !string.IsNullOrWhiteSpace(e.Rest.Item1))
-                .ToDictionary(e => e.Item1, e => (e.Item2, e.Rest.Item1), StringComparer.OrdinalIgnoreCase);
+                .Where(e => !string.IsNullOrWhiteSpace(e.UninstallString))
+                .ToDictionary(e => e.Id, e => (e.Name, e.UninstallString), StringComparer.OrdinalIgnoreCase);
         }
     }
 
@@ -632,14 +628,11 @@ public sealed class AppInventoryAndUnusedService
             var results = new List<LeftoverCandidateInfo>();
             if (string.IsNullOrWhiteSpace(appName)) return results;
 
-            // The snapshot below must be current: this is the point where a just-uninstalled
-            // app frees its install folder, and a stale catalog would otherwise make us
-            // protect that folder as someone's live install location.
             var registered = ReadRegisteredEntries();
             // Reading the catalog fresh before the gone-check means a just-completed uninstall is
             // seen, and its old install folder is no longer protected as a live location.
             RefreshVerifiedUninstallers(registered);
-            var catalog = registered.Select(e => new InstalledAppRef(e.Item1, e.Item2, e.Item3, e.Item6)).ToList();
+            var catalog = registered.Select(e => new InstalledAppRef(e.Id, e.Name, e.Publisher, e.InstallLocation)).ToList();
 
             // Verify the uninstall actually happened (by identity or name) before a
             // denied UAC or cancel prompt leads the user to believe cleanup happened.
@@ -773,8 +766,8 @@ public sealed class AppInventoryAndUnusedService
                     if (key.GetValue(valName) is not byte[] data || data.Length < 68) continue;
 
                     // UserAssist value names are ROT13-encoded paths.
-                    var decodedPath = GarmeVo.Core.Helpers.Rot13Helper.Decode(valName);
-                    
+                    var decodedPath = Rot13Helper.Decode(valName);
+
                     // Run count (offset 4, 4-byte int in Win7+)
                     int runCount = BitConverter.ToInt32(data, 4);
 
@@ -897,7 +890,7 @@ public sealed class AppInventoryAndUnusedService
         // The icon index after the comma ("app.exe,0") is dropped, leaving just the executable's
         // file name.
         var cleanIcon = !string.IsNullOrWhiteSpace(displayIcon) ? Path.GetFileName(SignatureVerifier.ExtractExecutablePath(displayIcon.Split(',')[0])) : string.Empty;
-        var cleanLocLoc = !string.IsNullOrWhiteSpace(installLoc) ? Path.GetFileName(installLoc.TrimEnd('\\')) : string.Empty;
+        var installFolderName = !string.IsNullOrWhiteSpace(installLoc) ? Path.GetFileName(installLoc.TrimEnd('\\')) : string.Empty;
         var nameTokens = BuildMatchTokens(displayName);
 
         ExecutionSignal? bestMatch = null;
@@ -923,7 +916,7 @@ public sealed class AppInventoryAndUnusedService
                 isMatch = true;
             }
             // Match 3: Execution path contains app folder name
-            else if (!string.IsNullOrWhiteSpace(cleanLocLoc) && cleanLocLoc.Length >= 5 && sPath.Contains($@"\{cleanLocLoc}\", StringComparison.OrdinalIgnoreCase))
+            else if (!string.IsNullOrWhiteSpace(installFolderName) && installFolderName.Length >= 5 && sPath.Contains($@"\{installFolderName}\", StringComparison.OrdinalIgnoreCase))
             {
                 isMatch = true;
             }

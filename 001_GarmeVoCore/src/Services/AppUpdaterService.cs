@@ -386,11 +386,11 @@ public sealed class AppUpdaterService
 
             // The configured pin and the manifest's thumbprint are independent. When both are set,
             // the certificate must match both.
-            bool certificateMismatch = PublisherPinConfigured &&
+            bool pinnedThumbprintMismatch = PublisherPinConfigured &&
                 !string.Equals(sigResult.Thumbprint, _pinnedPublisherThumbprint, StringComparison.OrdinalIgnoreCase);
-            bool pinMismatch = !string.IsNullOrWhiteSpace(manifest.ExpectedPublisherThumbprint) &&
+            bool manifestThumbprintMismatch = !string.IsNullOrWhiteSpace(manifest.ExpectedPublisherThumbprint) &&
                 !string.Equals(sigResult.Thumbprint, manifest.ExpectedPublisherThumbprint.Trim(), StringComparison.OrdinalIgnoreCase);
-            if (certificateMismatch || pinMismatch)
+            if (pinnedThumbprintMismatch || manifestThumbprintMismatch)
             {
                 return new AppUpdateCheckResult
                 {
@@ -577,7 +577,7 @@ public sealed class AppUpdaterService
     /// <summary>Compares semantic versions safely.</summary>
     public static int CompareVersions(string a, string b)
     {
-        if (System.Version.TryParse(NormalizeVer(a), out var va) && System.Version.TryParse(NormalizeVer(b), out var vb))
+        if (Version.TryParse(NormalizeVer(a), out var va) && Version.TryParse(NormalizeVer(b), out var vb))
         {
             return va.CompareTo(vb);
         }

@@ -20,7 +20,7 @@ public sealed class CrashReport
     public string WindowsVersion { get; set; } = string.Empty;
     public string Architecture { get; set; } = string.Empty;
     public bool Fatal { get; set; }
-    /// <summary>Exception type name (e.g. "InvalidOperationException").</summary>
+    /// <summary>Full exception type name (e.g. "System.InvalidOperationException"), or "JavaScriptError".</summary>
     public string ExceptionType { get; set; } = string.Empty;
     public string Message { get; set; } = string.Empty;
     public string StackTrace { get; set; } = string.Empty;
@@ -28,13 +28,12 @@ public sealed class CrashReport
     public string Source { get; set; } = string.Empty;
 }
 
-/// <summary>An in-app report list entry; never carries the stack trace body.</summary>
+/// <summary>
+/// An in-app report list entry; never carries the stack trace body. Carries the identifying
+/// fields of CrashReport plus a size, but no StackTrace, Route or Source.
+/// </summary>
 public sealed class CrashReportSummary
 {
-    /// <summary>
-    /// Carries the identifying fields of CrashReport plus a size, but no StackTrace, Route or
-    /// Source.
-    /// </summary>
     public string Id { get; set; } = string.Empty;
     public string Kind { get; set; } = string.Empty;
     public DateTime CreatedUtc { get; set; }
@@ -228,7 +227,7 @@ public sealed partial class CrashReportService : ILocalDataContributor
         }
     }
 
-    /// <summary>Records a .NET / WPF exception report. <paramref name="kind"/> is "dotnet" or "ui".</summary>
+    /// <summary>Records a .NET / WPF exception report. <paramref name="kind"/> names the source: "ui", "domain" or "task".</summary>
     public CrashReport? RecordException(Exception? ex, string kind, bool fatal)
     {
         // Called from exception handlers, so any failure here returns null instead of throwing a
@@ -445,7 +444,7 @@ public sealed partial class CrashReportService : ILocalDataContributor
             // Ordinal name order equals creation order because the timestamp is fixed-width. A
             // suffixed id sorts after its base id, which it also follows in time.
             var files = Directory.GetFiles(_folder, "crash-*.json")
-                .OrderByDescending(f => Path.GetFileName(f), StringComparer.Ordinal) // ids sort by creation time
+                .OrderByDescending(f => Path.GetFileName(f), StringComparer.Ordinal)
                 .ToList();
             foreach (var extra in files.Skip(MaxReports))
             {
@@ -634,7 +633,7 @@ public sealed partial class CrashReportService : ILocalDataContributor
     {
         // An unknown or invalid id falls back to the session start, which marks every earlier
         // report as handled.
-        var created = Get(id)?.CreatedUtc ?? _sessionStartUtc; // unknown ids fall back to the session start
+        var created = Get(id)?.CreatedUtc ?? _sessionStartUtc;
         lock (_lock)
         {
             try
@@ -765,7 +764,7 @@ public sealed partial class CrashReportService : ILocalDataContributor
     public static string MailtoPrefix => "mailto:" + Uri.EscapeDataString(SupportEmail) + "?";
 
     /// <summary>CRLF everywhere (RFC 6068 / mail-client convention; mail apps render CRLF fine). UTF-8 percent-encoded
-    /// with <see cref="Uri.EscapeDataString"/>, applied only to already-redacted text.</summary>
+    /// with <see cref="Uri.EscapeDataString(string)"/>, applied only to already-redacted text.</summary>
     private static string ComposeMailto(string subject, string body) =>
         MailtoPrefix +
         "subject=" + Uri.EscapeDataString(subject) +

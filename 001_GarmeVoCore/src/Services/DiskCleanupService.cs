@@ -1012,7 +1012,7 @@ namespace GarmeVo.Core.Services
             if (!ElevationHelper.IsAdministrator())
             {
                 // Route the WinSxS/DISM analysis through the Elevated Helper.
-                var helper = await ElevatedHelperClient.InvokeAsync(new ElevatedHelperRequest { Action = "analyze_winsxs" }, TimeSpan.FromMinutes(3));
+                var helper = await ElevatedHelperClient.InvokeAsync(new ElevatedHelperRequest { Action = ElevatedActions.AnalyzeWinSxS }, TimeSpan.FromMinutes(3));
                 // The helper's JSON is read case-insensitively. Any failure to get or parse it
                 // falls through to the failure report.
                 if (helper.Success && !string.IsNullOrWhiteSpace(helper.DataJson))
@@ -1091,7 +1091,7 @@ namespace GarmeVo.Core.Services
             if (!ElevationHelper.IsAdministrator())
             {
                 // Route `dism /StartComponentCleanup` through the Elevated Helper.
-                var helper = await ElevatedHelperClient.InvokeAsync(new ElevatedHelperRequest { Action = "clean_winsxs" }, TimeSpan.FromMinutes(6));
+                var helper = await ElevatedHelperClient.InvokeAsync(new ElevatedHelperRequest { Action = ElevatedActions.CleanWinSxS }, TimeSpan.FromMinutes(6));
                 // Only a successful helper run is logged. Failures and UAC refusals leave no log
                 // entry.
                 if (helper.Success)

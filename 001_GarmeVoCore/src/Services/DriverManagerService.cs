@@ -111,10 +111,10 @@ namespace GarmeVo.Core.Services
                 // path.
                 var helperRes = await ElevatedHelperClient.InvokeAsync(new ElevatedHelperRequest
                 {
-                    Action = "export_driver_backup",
+                    Action = ElevatedActions.ExportDriverBackup,
                     Parameters =
                     {
-                        ["telsavoDataDir"] = _log.BaseDirectory
+                        [ActionLogService.ElevatedDataDirParameter] = _log.BaseDirectory
                     }
                 }, TimeSpan.FromMinutes(5));
 
@@ -463,7 +463,7 @@ namespace GarmeVo.Core.Services
                             bool ok = instCode == 2 || instCode == 3;
                             if (ok) succeeded++; else failed++;
 
-                            var okResult = new BatchUpdateItemResult
+                            var itemResult = new BatchUpdateItemResult
                             {
                                 Id = id,
                                 Name = title,
@@ -472,8 +472,8 @@ namespace GarmeVo.Core.Services
                                 Status = ok ? (reboot ? "reboot_required" : "succeeded") : "failed",
                                 Message = ok ? (reboot ? "Installed safely — restart Windows when convenient to finish activation." : "Installed cleanly via Microsoft Windows Update.") : $"Windows Update installer returned code {instCode}."
                             };
-                            results.Add(okResult);
-                            onProgress?.Invoke(new { id, name = title, index = i + 1, total = matched.Count, stage = okResult.Status, percent = 100, message = okResult.Message });
+                            results.Add(itemResult);
+                            onProgress?.Invoke(new { id, name = title, index = i + 1, total = matched.Count, stage = itemResult.Status, percent = 100, message = itemResult.Message });
                         }
                         catch (Exception ex)
                         {
@@ -487,7 +487,7 @@ namespace GarmeVo.Core.Services
 
                     // The batch is a success only when at least one update installed and none
                     // failed. A mixed batch reports both counts.
-                    var final = new BatchUpdateSummary
+                    return new BatchUpdateSummary
                     {
                         Success = succeeded > 0 && failed == 0,
                         TotalRequested = matched.Count,
@@ -496,10 +496,9 @@ namespace GarmeVo.Core.Services
                         AnyRebootRequired = anyReboot,
                         Message = failed == 0
                             ? $"Installed {succeeded} official WHQL driver update(s) cleanly!{(anyReboot ? " A restart is recommended to finish activation." : "")}"
-                            : $"Driver batch finished: {succeeded} installed, {failed} could not install."
+                            : $"Driver batch finished: {succeeded} installed, {failed} could not install.",
+                        Results = results
                     };
-                    final.Results = results;
-                    return final;
                 }
                 catch (Exception ex)
                 {
@@ -563,20 +562,20 @@ namespace GarmeVo.Core.Services
 
             // The separator pattern has a capture group, so Regex.Split also returns the captured
             // line breaks as separate entries. Those entries contain no colon, yield no values and
-            // are dropped by the lines.Count < 3 check below.
+            // are dropped by the values.Count < 3 check below.
             var blocks = Regex.Split(rawOutput.Trim(), @"(\r?\n){2,}");
             foreach (var block in blocks)
             {
-                var lines = new List<string>();
+                var values = new List<string>();
                 foreach (var line in block.Split('\n'))
                 {
-                    int splitter = line.IndexOf(':');
-                    if (splitter > 0)
+                    int colonIndex = line.IndexOf(':');
+                    if (colonIndex > 0)
                     {
-                        var valStr = line.Substring(splitter + 1).Trim();
+                        var valStr = line.Substring(colonIndex + 1).Trim();
                         if (!string.IsNullOrWhiteSpace(valStr))
                         {
-                            lines.Add(valStr);
+                            values.Add(valStr);
                         }
                     }
                 }
@@ -584,29 +583,29 @@ namespace GarmeVo.Core.Services
                 // Fields are read by position, not by label: each block becomes the list of
                 // non-empty text after the first colon of each line. A block with fewer than three
                 // values cannot hold a package and is skipped.
-                if (lines.Count < 3) continue;
+                if (values.Count < 3) continue;
 
                 // The published name is the first value shaped like oemN.inf. Blocks without one
                 // are skipped, so only packages that pnputil /delete-driver can be given are
                 // listed.
-                var publishedInf = lines.FirstOrDefault(v => Regex.IsMatch(v, @"^oem\d+\.inf$", RegexOptions.IgnoreCase));
+                var publishedInf = values.FirstOrDefault(v => Regex.IsMatch(v, @"^oem\d+\.inf$", RegexOptions.IgnoreCase));
                 if (string.IsNullOrWhiteSpace(publishedInf)) continue;
 
-                int infIdx = lines.IndexOf(publishedInf);
+                int infIdx = values.IndexOf(publishedInf);
                 // The original name is the first ".inf" value after the published name. If there
                 // is none, OriginalName is empty and the following positions are counted from the
                 // published name instead.
-                var origInf = lines.Skip(infIdx + 1).FirstOrDefault(v => v.EndsWith(".inf", StringComparison.OrdinalIgnoreCase)) ?? string.Empty;
-                int nameIdx = string.IsNullOrEmpty(origInf) ? infIdx : lines.IndexOf(origInf);
+                var origInf = values.Skip(infIdx + 1).FirstOrDefault(v => v.EndsWith(".inf", StringComparison.OrdinalIgnoreCase)) ?? string.Empty;
+                int nameIdx = string.IsNullOrEmpty(origInf) ? infIdx : values.IndexOf(origInf);
 
                 // Provider and class are the two values right after the original name. A short
                 // block falls back to "Unknown Provider" and "Hardware" instead of throwing.
-                string provider = nameIdx + 1 < lines.Count ? lines[nameIdx + 1] : "Unknown Provider";
-                string driverClass = nameIdx + 2 < lines.Count ? lines[nameIdx + 2] : "Hardware";
+                string provider = nameIdx + 1 < values.Count ? values[nameIdx + 1] : "Unknown Provider";
+                string driverClass = nameIdx + 2 < values.Count ? values[nameIdx + 2] : "Hardware";
 
                 // The search starts at the class position, so the class value is also tested. Only
                 // the first value containing a dotted triple such as 1.2.3 is used.
-                var versionLine = lines.Skip(nameIdx + 2).FirstOrDefault(v => Regex.IsMatch(v, @"\d+\.\d+\.\d+")) ?? string.Empty;
+                var versionLine = values.Skip(nameIdx + 2).FirstOrDefault(v => Regex.IsMatch(v, @"\d+\.\d+\.\d+")) ?? string.Empty;
 
                 DateTime? driverDate = null;
                 string driverVer = versionLine;
@@ -894,7 +893,7 @@ namespace GarmeVo.Core.Services
                         FileName = launchCommand,
                         UseShellExecute = true
                     };
-                    
+
                     Process.Start(startInfo);
                     return new SafetyActionResult { Success = true, Message = $"Launched installed {vendorName} application." };
                 }
@@ -971,7 +970,7 @@ namespace GarmeVo.Core.Services
         {
             var driverList = new List<DeviceDriverInfo>();
             var activeInfNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            var hiddenClasses = new[] { "DISPLAY", "NET", "MEDIA", "BLUETOOTH", "SCSIADAPTER", "USB", "SYSTEM", "BIOMETRIC" };
+            var keyDriverClasses = new[] { "DISPLAY", "NET", "MEDIA", "BLUETOOTH", "SCSIADAPTER", "USB", "SYSTEM", "BIOMETRIC" };
 
             try
             {
@@ -998,7 +997,7 @@ namespace GarmeVo.Core.Services
                     bool isSigned = Convert.ToBoolean(o["IsSigned"] ?? true);
                     // A driver is listed only if its class is in the classes above or it is
                     // unsigned. Signed drivers of other classes only add to the bound set.
-                    bool isKey = hiddenClasses.Contains(devClass.ToUpperInvariant()) || !isSigned;
+                    bool isKey = keyDriverClasses.Contains(devClass.ToUpperInvariant()) || !isSigned;
                     if (!isKey) continue;
 
                     DateTime? drvDate = null;
@@ -1120,7 +1119,7 @@ namespace GarmeVo.Core.Services
                     return new List<DriverStorePackageInfo>();
                 }
                 var packages = ParsePnpUtilEnumOutput(result.StandardOutput, activeInfNames);
-                
+
                 // Enrich with physical file sizes by querying the file repository if available
                 if (Directory.Exists(@"C:\Windows\System32\DriverStore\FileRepository"))
                 {
@@ -1155,7 +1154,7 @@ namespace GarmeVo.Core.Services
                     }
                     catch { }
                 }
-                
+
                 return packages;
             }
             catch (Exception ex)

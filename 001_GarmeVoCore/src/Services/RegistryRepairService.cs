@@ -265,9 +265,9 @@ public sealed class RegistryRepairService
                 // Defensive whitelist: only relative App Paths subkeys are ever forwarded.
                 var helperResult = await ElevatedHelperClient.InvokeAsync(new ElevatedHelperRequest
                 {
-                    Action = "repair_hklm_app_paths",
+                    Action = ElevatedActions.RepairHklmAppPaths,
                     Targets = hklmNeeded.Select(i => i.SubKey).ToList(),
-                    Parameters = { ["telsavoDataDir"] = _log.BaseDirectory }
+                    Parameters = { [ActionLogService.ElevatedDataDirParameter] = _log.BaseDirectory }
                 });
 
                 // Helper counts are added even when the helper reports failure. Its message is
@@ -343,7 +343,7 @@ public sealed class RegistryRepairService
                     continue;
                 }
 
-                if (ShortcutResolver.EvaluateTarget(exePath).Item1)
+                if (ShortcutResolver.EvaluateTarget(exePath).IsStale)
                 {
                     var fullHive = FullHiveName(hiveLabel);
                     issues.Add(new RegistryIssueInfo
@@ -415,7 +415,7 @@ public sealed class RegistryRepairService
                     continue;
                 }
 
-                if (ShortcutResolver.EvaluateTarget(exePath).Item1)
+                if (ShortcutResolver.EvaluateTarget(exePath).IsStale)
                 {
                     var fullKey = $@"HKEY_CURRENT_USER\{openCommandPath}";
                     issues.Add(new RegistryIssueInfo
@@ -473,7 +473,7 @@ public sealed class RegistryRepairService
                     continue;
                 }
 
-                if (ShortcutResolver.EvaluateTarget(exePath).Item1)
+                if (ShortcutResolver.EvaluateTarget(exePath).IsStale)
                 {
                     issues.Add(new RegistryIssueInfo
                     {
@@ -544,7 +544,7 @@ public sealed class RegistryRepairService
             }
 
             var exePath = ExtractExecutablePath(entryPath);
-            if (string.IsNullOrWhiteSpace(exePath) || !ShortcutResolver.EvaluateTarget(exePath).Item1)
+            if (string.IsNullOrWhiteSpace(exePath) || !ShortcutResolver.EvaluateTarget(exePath).IsStale)
             {
                 continue;
             }
@@ -645,11 +645,11 @@ public sealed class RegistryRepairService
             return null;
         }
 
-        var ext2 = Path.GetExtension(candidate);
-        if (!ext2.Equals(".exe", StringComparison.OrdinalIgnoreCase)
-            && !ext2.Equals(".bat", StringComparison.OrdinalIgnoreCase)
-            && !ext2.Equals(".cmd", StringComparison.OrdinalIgnoreCase)
-            && !ext2.Equals(".com", StringComparison.OrdinalIgnoreCase))
+        var candidateExtension = Path.GetExtension(candidate);
+        if (!candidateExtension.Equals(".exe", StringComparison.OrdinalIgnoreCase)
+            && !candidateExtension.Equals(".bat", StringComparison.OrdinalIgnoreCase)
+            && !candidateExtension.Equals(".cmd", StringComparison.OrdinalIgnoreCase)
+            && !candidateExtension.Equals(".com", StringComparison.OrdinalIgnoreCase))
         {
             return null;
         }
@@ -722,7 +722,7 @@ public sealed class RegistryRepairService
             var hive = issue.Hive.Equals("HKLM", StringComparison.OrdinalIgnoreCase)
                 ? Registry.LocalMachine
                 : Registry.CurrentUser;
-            var fullHive = issue.Hive.Equals("HKLM", StringComparison.OrdinalIgnoreCase) ? "HKEY_LOCAL_MACHINE" : "HKEY_CURRENT_USER";
+            var fullHive = FullHiveName(issue.Hive);
 
             if (issue.DeleteEntireSubKey)
             {
@@ -869,7 +869,7 @@ public sealed class RegistryRepairService
         string output;
         try
         {
-            var runResult = await GarmeVo.Core.Helpers.ProcessRunner.RunAsync(
+            var runResult = await ProcessRunner.RunAsync(
                 "reg.exe",
                 new[] { "import", normalized },
                 RegToolTimeout);
@@ -926,8 +926,8 @@ public sealed class RegistryRepairService
         }
 
         var lines = content.Replace("\r\n", "\n").Split('\n');
-        // Splitting on "\n" alone would work as well, because CRLF is folded first. A leading
-        // U+FEFF is trimmed so that a byte-order mark left in the text cannot fail the exact,
+        // CRLF is folded to LF first, so splitting on '\n' gives clean lines. A leading U+FEFF is
+        // trimmed so that a byte-order mark left in the text cannot fail the exact,
         // case-sensitive header match.
         var firstNonEmpty = lines.FirstOrDefault(l => !string.IsNullOrWhiteSpace(l))?.Trim().TrimStart('\uFEFF');
         if (!string.Equals(firstNonEmpty, "Windows Registry Editor Version 5.00", StringComparison.Ordinal))
@@ -952,16 +952,16 @@ public sealed class RegistryRepairService
                 }
 
                 string hiveToken;
-                string subKeyValue;
+                string subKeyPath;
                 if (keyPath.StartsWith(@"HKEY_CURRENT_USER\", StringComparison.OrdinalIgnoreCase))
                 {
                     hiveToken = "HKCU";
-                    subKeyValue = keyPath[@"HKEY_CURRENT_USER\".Length..];
+                    subKeyPath = keyPath[@"HKEY_CURRENT_USER\".Length..];
                 }
                 else if (keyPath.StartsWith(@"HKEY_LOCAL_MACHINE\", StringComparison.OrdinalIgnoreCase))
                 {
                     hiveToken = "HKLM";
-                    subKeyValue = keyPath[@"HKEY_LOCAL_MACHINE\".Length..];
+                    subKeyPath = keyPath[@"HKEY_LOCAL_MACHINE\".Length..];
                 }
                 else
                 {
@@ -970,9 +970,9 @@ public sealed class RegistryRepairService
 
                 // The same whitelist that gates repairs gates restores, so a backup can only
                 // recreate keys that this service could have removed.
-                if (!IsWhitelistedRepairSubKey(hiveToken, subKeyValue))
+                if (!IsWhitelistedRepairSubKey(hiveToken, subKeyPath))
                 {
-                    return (false, $@"Subkey outside Telsavo safe whitelist: {hiveToken}\{subKeyValue}");
+                    return (false, $@"Subkey outside Telsavo safe whitelist: {hiveToken}\{subKeyPath}");
                 }
                 validKeyBodies++;
             }

@@ -41,7 +41,7 @@ public sealed class RestorePointService
             Parameters =
             {
                 ["description"] = string.IsNullOrWhiteSpace(description) ? DefaultDescription : description.Trim(),
-                ["telsavoDataDir"] = _log.BaseDirectory
+                [ActionLogService.ElevatedDataDirParameter] = _log.BaseDirectory
             }
         });
         return new SafetyActionResult { Success = helper.Success, RequiresElevation = helper.UserCancelledUac, ItemsAffected = helper.ItemsAffected, Message = helper.Message };

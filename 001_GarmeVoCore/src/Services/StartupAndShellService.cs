@@ -174,7 +174,7 @@ public sealed class StartupAndShellService
                     ["approvedSubKey"] = source.ApprovedSubKey,
                     ["valueName"] = entry.Name,
                     ["enable"] = enabled ? "true" : "false",
-                    ["telsavoDataDir"] = _log.BaseDirectory
+                    [ActionLogService.ElevatedDataDirParameter] = _log.BaseDirectory
                 }
             });
             if (!helper.Success)

@@ -20,7 +20,7 @@ namespace GarmeVo.Core.Services;
 public sealed class WingetUpdateService
 {
     /// <summary>
-    /// Accepts 2 to 122 characters: a letter or digit first, then letters, digits, '.', '-', '_' or
+    /// Accepts 2 to 121 characters: a letter or digit first, then letters, digits, '.', '-', '_' or
     /// '+'. For example "Vendor.App" passes, while "a" and "-x" do not.
     /// </summary>
     private static readonly Regex PackageIdAllowlist = new(@"^[A-Za-z0-9][A-Za-z0-9.\-_+]{1,120}$", RegexOptions.Compiled);
@@ -125,8 +125,7 @@ public sealed class WingetUpdateService
             return new SafetyActionResult { Success = false, Message = $"Blocked by Telsavo Exclusion Policy: '{appName}' ({cleanId}) is excluded from updates." };
         }
 
-        // 2L * 1024 * 1024 * 1024 = 2,147,483,648 bytes (2 GiB), passed to the preflight check.
-        var preflight = InstallationCoordinator.RunPreflight(appName, cleanId, 2L * 1024 * 1024 * 1024);
+        var preflight = InstallationCoordinator.RunPreflight(appName, cleanId, InstallationCoordinator.DefaultMinimumFreeBytes);
         if (!preflight.CanProceed)
         {
             return new SafetyActionResult { Success = false, Warnings = preflight.Warnings, Message = preflight.Warnings.FirstOrDefault() ?? "Preflight safety check blocked update." };
@@ -220,7 +219,7 @@ public sealed class WingetUpdateService
             };
         }
 
-        var preflight = InstallationCoordinator.RunPreflight(null, null, 2L * 1024 * 1024 * 1024);
+        var preflight = InstallationCoordinator.RunPreflight(null, null, InstallationCoordinator.DefaultMinimumFreeBytes);
         if (!preflight.CanProceed)
         {
             return new BatchUpdateSummary
@@ -475,7 +474,7 @@ public sealed class WingetUpdateService
 
     public async Task<SafetyActionResult> ExportAppBlueprintAsync()
     {
-        var outPath = System.IO.Path.Combine(_log.BackupDirectory, $"Telsavo-AppBlueprint-{DateTime.Now:yyyyMMdd-HHmmss}.json");
+        var outPath = Path.Combine(_log.BackupDirectory, $"Telsavo-AppBlueprint-{DateTime.Now:yyyyMMdd-HHmmss}.json");
         bool ok;
         string msg;
 
@@ -484,7 +483,7 @@ public sealed class WingetUpdateService
             var output = await RunWinGetAsync(new[] { "export", "-o", outPath, "--accept-source-agreements", "--disable-interactivity" }, ExportTimeout);
             // Success is decided by whether the export file exists, not by the command output. The
             // output is kept only for the failure message.
-            ok = System.IO.File.Exists(outPath);
+            ok = File.Exists(outPath);
             msg = output;
         }
         catch (Exception ex)
@@ -499,7 +498,7 @@ public sealed class WingetUpdateService
             {
                 Category = "Recovery",
                 ActionType = "ExportAppBlueprint",
-                Summary = "Exported PC Reinstall App Blueprint to " + System.IO.Path.GetFileName(outPath),
+                Summary = "Exported PC Reinstall App Blueprint to " + Path.GetFileName(outPath),
                 ItemsCount = 1,
                 Reversible = true,
                 UndoData = outPath
@@ -553,14 +552,14 @@ public sealed class WingetUpdateService
             tokenStarts.Add(m.Index);
         }
 
-        // Each variable holds the start of the following column, which is where the named field
-        // ends. With the starts above, name is [0,6), id is [6,10), installed version is [10,19),
+        // Each variable holds where the named field ends, which is the start of the following
+        // column. With the starts above, name is [0,6), id is [6,10), installed version is [10,19),
         // available is [19,30) and source runs from 30. When fewer columns are detected, the
         // header words are searched instead.
-        int nameStart = tokenStarts.Count >= 2 ? tokenStarts[1] : headerLine.IndexOf("Id", StringComparison.OrdinalIgnoreCase);
-        int idStart = tokenStarts.Count >= 3 ? tokenStarts[2] : headerLine.IndexOf("Version", StringComparison.OrdinalIgnoreCase);
-        int versionStart = tokenStarts.Count >= 4 ? tokenStarts[3] : headerLine.IndexOf("Available", StringComparison.OrdinalIgnoreCase);
-        int availableStart = tokenStarts.Count >= 5 ? tokenStarts[4] : headerLine.IndexOf("Source", StringComparison.OrdinalIgnoreCase);
+        int nameEnd = tokenStarts.Count >= 2 ? tokenStarts[1] : headerLine.IndexOf("Id", StringComparison.OrdinalIgnoreCase);
+        int idEnd = tokenStarts.Count >= 3 ? tokenStarts[2] : headerLine.IndexOf("Version", StringComparison.OrdinalIgnoreCase);
+        int installedVersionEnd = tokenStarts.Count >= 4 ? tokenStarts[3] : headerLine.IndexOf("Available", StringComparison.OrdinalIgnoreCase);
+        int availableVersionEnd = tokenStarts.Count >= 5 ? tokenStarts[4] : headerLine.IndexOf("Source", StringComparison.OrdinalIgnoreCase);
 
         for (int idx = sepIdx + 1; idx < lines.Length; idx++)
         {
@@ -581,15 +580,15 @@ public sealed class WingetUpdateService
 
             // Fixed-column slicing needs the boundaries in increasing order and a row that reaches
             // into the available-version column. Otherwise the split fallback below is tried.
-            if (nameStart > 0 && idStart > nameStart && versionStart > idStart && line.Length > versionStart)
+            if (nameEnd > 0 && idEnd > nameEnd && installedVersionEnd > idEnd && line.Length > installedVersionEnd)
             {
-                var name = SafeSlice(line, 0, nameStart).Trim();
-                var id = SafeSlice(line, nameStart, idStart).Trim();
-                var installedVersion = SafeSlice(line, idStart, versionStart).Trim();
+                var name = SafeSlice(line, 0, nameEnd).Trim();
+                var id = SafeSlice(line, nameEnd, idEnd).Trim();
+                var installedVersion = SafeSlice(line, idEnd, installedVersionEnd).Trim();
                 // Without a usable Source boundary, the rest of the row is taken as the available
                 // version and the source defaults to "winget".
-                var availableVersion = availableStart > versionStart ? SafeSlice(line, versionStart, availableStart).Trim() : line.Substring(versionStart).Trim();
-                var source = (availableStart > versionStart && line.Length > availableStart) ? line.Substring(availableStart).Trim() : "winget";
+                var availableVersion = availableVersionEnd > installedVersionEnd ? SafeSlice(line, installedVersionEnd, availableVersionEnd).Trim() : line.Substring(installedVersionEnd).Trim();
+                var source = (availableVersionEnd > installedVersionEnd && line.Length > availableVersionEnd) ? line.Substring(availableVersionEnd).Trim() : "winget";
 
                 // Rows whose ID has no '.' are dropped, as are rows with no available version.
                 if (IsValidPackageId(id) && id.Contains('.') && !string.IsNullOrWhiteSpace(availableVersion))
