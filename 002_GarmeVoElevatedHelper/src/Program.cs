@@ -55,7 +55,7 @@ public static class Program
             // that into exit code 1.
             await pipe.ConnectAsync(15000, cts.Token);
 
-            // Request frames are capped at 64 * 1024 = 65536 bytes.
+            // Request frames are capped at 64 KB.
             byte[] reqPayload = await ElevatedHelperClient.ReadFramedAsync(pipe, 64 * 1024, cts.Token);
 
             string json = Encoding.UTF8.GetString(reqPayload);
@@ -98,7 +98,7 @@ public static class Program
         ActionLogService log;
         // The log service gets a custom directory only when the parameter is present and
         // non-blank. A directory that fails validation stops the request before any action runs.
-        if (req.Parameters.TryGetValue("telsavoDataDir", out var suppliedDataDir) &&
+        if (req.Parameters.TryGetValue(ActionLogService.ElevatedDataDirParameter, out var suppliedDataDir) &&
             !string.IsNullOrWhiteSpace(suppliedDataDir))
         {
             if (!ActionLogService.TryValidateElevatedDataDirectory(
@@ -118,25 +118,25 @@ public static class Program
         }
         switch (req.Action)
         {
-            case "create_restore_point":
+            case ElevatedActions.CreateRestorePoint:
                 return await HandleCreateRestorePointAsync(log, req);
-            case "clean_windows_temp":
+            case ElevatedActions.CleanWindowsTemp:
                 return HandleCleanWindowsTemp(req);
-            case "analyze_winsxs":
+            case ElevatedActions.AnalyzeWinSxS:
                 return await HandleAnalyzeWinSxSAsync(log);
-            case "clean_winsxs":
+            case ElevatedActions.CleanWinSxS:
                 return await HandleCleanWinSxSAsync(log);
-            case "run_dism_check_health":
+            case ElevatedActions.RunDismCheckHealth:
                 return await HandleIntegrityCheckAsync(log, "dism");
-            case "run_sfc_verify_only":
+            case ElevatedActions.RunSfcVerifyOnly:
                 return await HandleIntegrityCheckAsync(log, "sfc");
-            case "read_boot_timeline":
+            case ElevatedActions.ReadBootTimeline:
                 return await HandleReadBootTimelineAsync(log);
-            case "repair_hklm_app_paths":
+            case ElevatedActions.RepairHklmAppPaths:
                 return HandleRepairHklmAppPaths(req);
-            case "toggle_hklm_startup":
+            case ElevatedActions.ToggleHklmStartup:
                 return HandleToggleHklmStartup(req);
-            case "export_driver_backup":
+            case ElevatedActions.ExportDriverBackup:
                 return await HandleExportDriverBackupAsync(log);
             // This covers actions that pass the allowlist but have no handler here.
             default:
@@ -304,8 +304,8 @@ public static class Program
 
     private static async Task<ElevatedHelperResponse> HandleExportDriverBackupAsync(ActionLogService log)
     {
-        var auditSvc = new DriverManagerService(log, null);
-        var result = await auditSvc.ExportDriverBackupLocalElevatedAsync();
+        var driverSvc = new DriverManagerService(log, null);
+        var result = await driverSvc.ExportDriverBackupLocalElevatedAsync();
         // DataJson carries the undo id rather than JSON. It is an empty string when there is no
         // id.
         return new ElevatedHelperResponse { Success = result.Success, ItemsAffected = result.ItemsAffected, Message = result.Message, DataJson = result.UndoId ?? string.Empty };
