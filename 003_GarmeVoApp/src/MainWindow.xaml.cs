@@ -71,7 +71,7 @@ namespace GarmeVo.App
                     // Order fixes the WaitAny indexes: 0 shutdown, 1 bring-to-front, 2
                     // cancellation, and 3 legacy shutdown when present. Indexes 0 and 3 both fall
                     // to the safe-close branch.
-                    var handles = new System.Collections.Generic.List<WaitHandle>
+                    var handles = new List<WaitHandle>
                     {
                         _shutdownSignalEvent,
                         _bringToFrontEvent,
@@ -246,7 +246,7 @@ namespace GarmeVo.App
                     }
                 };
 
-                WebView.Source = new Uri("https://telsavo.local/index.html");
+                WebView.Source = new Uri(VirtualOriginPrefix + "index.html");
             }
             catch (Exception ex)
             {
@@ -275,9 +275,9 @@ namespace GarmeVo.App
                 }
 
                 var message = e.TryGetWebMessageAsString();
-                // 524288 characters is 512 × 1024. Empty or oversized messages are dropped with no
-                // response sent.
-                if (string.IsNullOrWhiteSpace(message) || message.Length > 524288) return;
+                // Empty or oversized messages (over 512 K characters) are dropped with no response
+                // sent.
+                if (string.IsNullOrWhiteSpace(message) || message.Length > 512 * 1024) return;
 
                 BridgeRequest? request = JsonSerializer.Deserialize<BridgeRequest>(message, BridgeRouter.JsonOptions);
                 if (request is null || string.IsNullOrWhiteSpace(request.Action)) return;
